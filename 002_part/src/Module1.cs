@@ -1,0 +1,1047 @@
+using System.Runtime.InteropServices;
+using ATL;
+using Microsoft.VisualC;
+using std;
+using boost.io.detail;
+using boost;
+using VLManager_External;
+using System.Runtime.CompilerServices;
+
+internal partial class Module1
+{
+	/// <summary>
+	/// Copies nElements 4-byte slots; 10 elements gives 40 bytes. nElements must stay below 2^30 or
+	/// the unchecked uint product wraps. Source and destination sizes are passed equal, so
+	/// memmove_s copies the whole range.
+	/// </summary>
+	internal unsafe static void CopyPjElements(pj* pDest, pj* pSrc, uint nElements)
+	{
+		uint num = nElements * 4u;
+		int result = Module1.memmove_s((void*)pDest, num, (void*)pSrc, num);
+		// memmove_s returns an errno value. 0 is success, and 80 (STRUNCATE) is also treated as
+		// success.
+		if (result == 0 || result == 80)
+		{
+			return;
+		}
+		// ENOMEM (12) is checked first, so it reaches eys with its own code before the shared
+		// EINVAL/ERANGE branch.
+		if (result == 12)
+		{
+			Module1.eys(-2147024882);
+		}
+		if (result == 12 || result == 22 || result == 34)
+		{
+			Module1.eys(-2147024809);
+		}
+		// Any other errno falls through to the generic code.
+		Module1.eys(-2147467259);
+	}
+
+	internal unsafe static void CopyPkElements(pk* pDest, pk* pSrc, uint nElements)
+	{
+		uint num = nElements * 4u;
+		int result = Module1.memmove_s((void*)pDest, num, (void*)pSrc, num);
+		if (result == 0 || result == 80)
+		{
+			return;
+		}
+		if (result == 12)
+		{
+			Module1.eys(-2147024882);
+		}
+		if (result == 12 || result == 22 || result == 34)
+		{
+			Module1.eys(-2147024809);
+		}
+		Module1.eys(-2147467259);
+	}
+
+	/// <summary>
+	/// Moves ownership of the pointer from p to h. The source is read, then zeroed, then stored
+	/// into h, so when h and p are the same slot the pointer survives.
+	/// </summary>
+	[SpecialName]
+	internal unsafe static pj* TransferPj(pj* h, pj* p)
+	{
+		CDacl.CAccessAce* ptest = (CDacl.CAccessAce*)(*(int*)p);
+		*(int*)p = 0;
+		*(int*)h = (int)ptest;
+		return h;
+	}
+
+	[SpecialName]
+	internal unsafe static pk* TransferPk(pk* h, pk* p)
+	{
+		CSacl.CAuditAce* ptest = (CSacl.CAuditAce*)(*(int*)p);
+		*(int*)p = 0;
+		*(int*)h = (int)ptest;
+		return h;
+	}
+
+	[SpecialName]
+	internal unsafe static pm* TransferMapping(pm* h, pm* p)
+	{
+		CAtlFileMappingBase* ptest = (CAtlFileMappingBase*)(*(int*)p);
+		*(int*)p = 0;
+		*(int*)h = (int)ptest;
+		return h;
+	}
+
+	/// <summary>
+	/// Hands the stored pointer to the caller and leaves the handle empty. The caller then owns it,
+	/// and the handle will no longer free it.
+	/// </summary>
+	internal unsafe static CSacl.CAuditAce* ReleasePk(pk* h)
+	{
+		int ptest = *(int*)h;
+		*(int*)h = 0;
+		return (CSacl.CAuditAce*)ptest;
+	}
+
+	internal unsafe static CAtlFileMappingBase* ReleaseMapping(pm* h)
+	{
+		int ptest = *(int*)h;
+		*(int*)h = 0;
+		return (CAtlFileMappingBase*)ptest;
+	}
+
+	/// <summary>
+	/// Array layout: +0 buffer, +4 size, +8 capacity, +12 grow step. A grow step of -1 keeps the
+	/// current one.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool ResizeArrayXj(xj* h, uint nNewSize, int nGrowBy)
+	{
+		if (nGrowBy != -1)
+		{
+			*(int*)((byte*)h + 12) = nGrowBy;
+		}
+		// Size 0 releases everything: fst runs over the live elements, the buffer is freed, and
+		// size and capacity both drop to 0.
+		if (nNewSize == 0u)
+		{
+			uint ptest = (uint)(*(int*)h);
+			if (ptest != 0u)
+			{
+				Module1.fst((pj*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.free((void*)(*(int*)h));
+				*(int*)h = 0;
+			}
+			*(int*)((byte*)h + 4) = 0;
+			*(int*)((byte*)h + 8) = 0;
+		}
+		else if (nNewSize <= (uint)(*(int*)((byte*)h + 8)))
+		{
+			// The buffer is already large enough, so only the slots that enter or leave the live
+			// range are touched: fuy for new ones, fst for dropped ones.
+			uint num4 = (uint)(*(int*)((byte*)h + 4));
+			if (nNewSize > num4)
+			{
+				Module1.fuy((pj*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+			}
+			else if (num4 > nNewSize)
+			{
+				Module1.fst((pj*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+			}
+			*(int*)((byte*)h + 4) = (int)nNewSize;
+		}
+		else
+		{
+			// If the capacity cannot be reached, the array is left exactly as it was and false is
+			// returned.
+			if (!Module1.EnsureCapacityXj(h, nNewSize))
+			{
+				return false;
+			}
+			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
+			Module1.fuy((pj*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			*(int*)((byte*)h + 4) = (int)nNewSize;
+		}
+		return true;
+	}
+
+	/// <summary>
+	/// Grows capacity to at least nNewSize, never shrinks it, and does nothing if it is already big
+	/// enough.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool EnsureCapacityXj(xj* h, uint nNewSize)
+	{
+		uint num = (uint)(*(int*)((byte*)h + 8));
+		if (nNewSize > num)
+		{
+			// First allocation uses max(grow step, nNewSize). The pointer is stored even when
+			// calloc fails, and the capacity stays unchanged in that case.
+			if (*(int*)h == 0)
+			{
+				uint ptest = (uint)(*(int*)((byte*)h + 12));
+				uint num2;
+				if (ptest > nNewSize)
+				{
+					num2 = ptest;
+				}
+				else
+				{
+					num2 = nNewSize;
+				}
+				void* ptest2 = Module1.calloc(num2, 4u);
+				*(int*)h = (int)ptest2;
+				if (ptest2 == null)
+				{
+					return false;
+				}
+				*(int*)((byte*)h + 8) = (int)num2;
+			}
+			else
+			{
+				uint ptest = (uint)(*(int*)((byte*)h + 12));
+				// With grow step 0 the step is size/8 clamped to [4, 1024]. Size 16 gives 2,
+				// raised to 4. Size 100 gives 12. Size 20000 gives 2500, capped to 1024.
+				if (ptest == 0u)
+				{
+					uint num4 = (uint)(*(int*)((byte*)h + 4)) >> 3;
+					uint num2;
+					if (num4 < 4u)
+					{
+						num2 = 4u;
+					}
+					else
+					{
+						int num5;
+						if (num4 > 1024u)
+						{
+							num5 = 1024;
+						}
+						else
+						{
+							num5 = (int)num4;
+						}
+						num2 = (uint)num5;
+					}
+					ptest = num2;
+				}
+				// New capacity is max(nNewSize, capacity + step). With capacity 100, step 12 and
+				// nNewSize 105, it becomes 112.
+				uint num6 = ptest + num;
+				uint newCapacity;
+				if (nNewSize < num6)
+				{
+					newCapacity = num6;
+				}
+				else
+				{
+					newCapacity = nNewSize;
+				}
+				pj* ptr = (pj*)Module1.calloc(newCapacity, 4u);
+				if (ptr == null)
+				{
+					return false;
+				}
+				// The old buffer is freed only after the new one exists and holds the live
+				// elements, so a failed calloc loses nothing.
+				Module1.CopyPjElements(ptr, (pj*)(*(int*)h), (uint)(*(int*)((byte*)h + 4)));
+				Module1.free((void*)(*(int*)h));
+				*(int*)h = (int)ptr;
+				*(int*)((byte*)h + 8) = (int)newCapacity;
+			}
+		}
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool ResizeArrayXk(xk* h, uint nNewSize, int nGrowBy)
+	{
+		if (nGrowBy != -1)
+		{
+			*(int*)((byte*)h + 12) = nGrowBy;
+		}
+		if (nNewSize == 0u)
+		{
+			uint ptest = (uint)(*(int*)h);
+			if (ptest != 0u)
+			{
+				Module1.fsw((pk*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.free((void*)(*(int*)h));
+				*(int*)h = 0;
+			}
+			*(int*)((byte*)h + 4) = 0;
+			*(int*)((byte*)h + 8) = 0;
+		}
+		else if (nNewSize <= (uint)(*(int*)((byte*)h + 8)))
+		{
+			uint num4 = (uint)(*(int*)((byte*)h + 4));
+			if (nNewSize > num4)
+			{
+				Module1.fuz((pk*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+			}
+			else if (num4 > nNewSize)
+			{
+				Module1.fsw((pk*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+			}
+			*(int*)((byte*)h + 4) = (int)nNewSize;
+		}
+		else
+		{
+			if (!Module1.EnsureCapacityXk(h, nNewSize))
+			{
+				return false;
+			}
+			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
+			Module1.fuz((pk*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			*(int*)((byte*)h + 4) = (int)nNewSize;
+		}
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool EnsureCapacityXk(xk* h, uint nNewSize)
+	{
+		uint num = (uint)(*(int*)((byte*)h + 8));
+		if (nNewSize > num)
+		{
+			if (*(int*)h == 0)
+			{
+				uint ptest = (uint)(*(int*)((byte*)h + 12));
+				uint num2;
+				if (ptest > nNewSize)
+				{
+					num2 = ptest;
+				}
+				else
+				{
+					num2 = nNewSize;
+				}
+				void* ptest2 = Module1.calloc(num2, 4u);
+				*(int*)h = (int)ptest2;
+				if (ptest2 == null)
+				{
+					return false;
+				}
+				*(int*)((byte*)h + 8) = (int)num2;
+			}
+			else
+			{
+				uint ptest = (uint)(*(int*)((byte*)h + 12));
+				if (ptest == 0u)
+				{
+					uint num4 = (uint)(*(int*)((byte*)h + 4)) >> 3;
+					uint num2;
+					if (num4 < 4u)
+					{
+						num2 = 4u;
+					}
+					else
+					{
+						int num5;
+						if (num4 > 1024u)
+						{
+							num5 = 1024;
+						}
+						else
+						{
+							num5 = (int)num4;
+						}
+						num2 = (uint)num5;
+					}
+					ptest = num2;
+				}
+				uint num6 = ptest + num;
+				uint newCapacity;
+				if (nNewSize < num6)
+				{
+					newCapacity = num6;
+				}
+				else
+				{
+					newCapacity = nNewSize;
+				}
+				pk* ptr = (pk*)Module1.calloc(newCapacity, 4u);
+				if (ptr == null)
+				{
+					return false;
+				}
+				Module1.CopyPkElements(ptr, (pk*)(*(int*)h), (uint)(*(int*)((byte*)h + 4)));
+				Module1.free((void*)(*(int*)h));
+				*(int*)h = (int)ptr;
+				*(int*)((byte*)h + 8) = (int)newCapacity;
+			}
+		}
+		return true;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool IsMapEmpty(xl* h)
+	{
+		int result;
+		if (*(int*)((byte*)h + 4) == 0)
+		{
+			result = 1;
+		}
+		else
+		{
+			result = 0;
+		}
+		return (byte)result != 0;
+	}
+
+	internal unsafe static void DecrementLockCount(xl* h)
+	{
+		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) - 1;
+	}
+
+	internal unsafe static void IncrementLockCount(xl* h)
+	{
+		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) + 1;
+	}
+
+	/// <summary>
+	/// Map layout: +4 count, +8 bin count, +12/+16/+20 load factors, +24/+28 high/low rehash
+	/// counts, +32 lock count, +40 block list, +44 free-node list.
+	/// </summary>
+	internal unsafe static void InitHashTable(xl* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
+	{
+		*(float*)((byte*)h + 12) = fOptimalLoad;
+		*(float*)((byte*)h + 16) = fLoThreshold;
+		*(float*)((byte*)h + 20) = fHiThreshold;
+		float binCount = (float)(uint)(*(int*)((byte*)h + 8));
+		uint hiRehash = (uint)((double)binCount * (double)fHiThreshold);
+		*(int*)((byte*)h + 24) = (int)hiRehash;
+		uint loRehash = (uint)((double)binCount * (double)fLoThreshold);
+		*(int*)((byte*)h + 28) = (int)loRehash;
+		// A low threshold below 17 becomes 0, so small tables never shrink. With 17 bins and a low
+		// factor of 0.25 the result is 4, which is stored as 0.
+		if (loRehash < 17u)
+		{
+			*(int*)((byte*)h + 28) = 0;
+		}
+		// Rehashing happens here only when asked and when the count is already outside the new
+		// [low, high] band.
+		if (bRehashNow)
+		{
+			uint count = (uint)(*(int*)((byte*)h + 4));
+			if (count > hiRehash || count < (uint)(*(int*)((byte*)h + 28)))
+			{
+				Module1.fva(h, Module1.fte(h, count));
+			}
+		}
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool IsLocked(xl* h)
+	{
+		int result;
+		if (*(int*)((byte*)h + 32) == 0)
+		{
+			result = 0;
+		}
+		else
+		{
+			result = 1;
+		}
+		return (byte)result != 0;
+	}
+
+	/// <summary>
+	/// Pushes the node onto the free list through its link field at +12, then decrements the count.
+	/// </summary>
+	internal unsafe static void RemoveNode(xl* h, xl.CNode* pNode)
+	{
+		if (pNode == null)
+		{
+			Module1.eys(-2147467259);
+		}
+		*(int*)((byte*)pNode + 12) = *(int*)((byte*)h + 44);
+		*(int*)((byte*)h + 44) = (int)pNode;
+		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
+		uint num4 = (uint)(*(int*)((byte*)h + 4));
+		// A shrink rehash happens only while the lock count is 0, so an iteration that has raised
+		// the lock sees stable bins.
+		if (num4 < (uint)(*(int*)((byte*)h + 28)))
+		{
+			int num5;
+			if (*(int*)((byte*)h + 32) == 0)
+			{
+				num5 = 0;
+			}
+			else
+			{
+				num5 = 1;
+			}
+			if ((byte)num5 == 0)
+			{
+				Module1.fva(h, Module1.fte(h, num4));
+			}
+		}
+		// When the last node goes, every block is freed, including the node just pushed. pNode
+		// must not be used after this call.
+		if (*(int*)((byte*)h + 4) == 0)
+		{
+			Module1.FreeNodeBlocks(h);
+		}
+	}
+
+	/// <summary>
+	/// The free list is cleared first because its nodes live inside the blocks freed below. The
+	/// first word of each block links to the next one.
+	/// </summary>
+	internal unsafe static void FreeNodeBlocks(xl* h)
+	{
+		*(int*)((byte*)h + 44) = 0;
+		uint num2 = (uint)(*(int*)((byte*)h + 40));
+		if (num2 != 0u)
+		{
+			CAtlPlex* ptr = (CAtlPlex*)num2;
+			CAtlPlex* ptr2;
+			do
+			{
+				ptr2 = (CAtlPlex*)(*(int*)ptr);
+				Module1.free((void*)ptr);
+				ptr = ptr2;
+			}
+			while (ptr2 != null);
+			*(int*)((byte*)h + 40) = 0;
+		}
+	}
+
+	/// <summary>
+	/// The bin array is created lazily at the current bin count on first insert. Failure goes to
+	/// eys instead of returning null.
+	/// </summary>
+	internal unsafe static xl.CNode* GetOrCreateNode(xl* h, _LUID* key, uint iBin, uint nHash)
+	{
+		if (*(int*)h == 0 && !Module1.fsz(h, (uint)(*(int*)((byte*)h + 8)), true))
+		{
+			Module1.eys(-2147024882);
+		}
+		return Module1.fvb(h, key, iBin, nHash);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool IsMapEmpty(xm* h)
+	{
+		int result;
+		if (*(int*)((byte*)h + 4) == 0)
+		{
+			result = 1;
+		}
+		else
+		{
+			result = 0;
+		}
+		return (byte)result != 0;
+	}
+
+	internal unsafe static void DecrementLockCount(xm* h)
+	{
+		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) - 1;
+	}
+
+	internal unsafe static void IncrementLockCount(xm* h)
+	{
+		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) + 1;
+	}
+
+	internal unsafe static void InitStringHashTable(xm* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
+	{
+		*(float*)((byte*)h + 12) = fOptimalLoad;
+		*(float*)((byte*)h + 16) = fLoThreshold;
+		*(float*)((byte*)h + 20) = fHiThreshold;
+		float binCount = (float)(uint)(*(int*)((byte*)h + 8));
+		uint hiRehash = (uint)((double)binCount * (double)fHiThreshold);
+		*(int*)((byte*)h + 24) = (int)hiRehash;
+		uint loRehash = (uint)((double)binCount * (double)fLoThreshold);
+		*(int*)((byte*)h + 28) = (int)loRehash;
+		if (loRehash < 17u)
+		{
+			*(int*)((byte*)h + 28) = 0;
+		}
+		if (bRehashNow)
+		{
+			uint count = (uint)(*(int*)((byte*)h + 4));
+			if (count > hiRehash || count < (uint)(*(int*)((byte*)h + 28)))
+			{
+				Module1.fvd(h, Module1.fts(h, count));
+			}
+		}
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool IsLocked(xm* h)
+	{
+		int result;
+		if (*(int*)((byte*)h + 32) == 0)
+		{
+			result = 0;
+		}
+		else
+		{
+			result = 1;
+		}
+		return (byte)result != 0;
+	}
+
+	/// <summary>
+	/// fdp runs on the node before its link field at +100 is reused for the free list.
+	/// </summary>
+	internal unsafe static void RemoveStringNode(xm* h, xm.CNode* pNode)
+	{
+		if (pNode == null)
+		{
+			Module1.eys(-2147467259);
+		}
+		Module1.fdp((CSid*)pNode);
+		*(int*)((byte*)pNode + 100) = *(int*)((byte*)h + 44);
+		*(int*)((byte*)h + 44) = (int)pNode;
+		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
+		uint num4 = (uint)(*(int*)((byte*)h + 4));
+		if (num4 < (uint)(*(int*)((byte*)h + 28)))
+		{
+			int num5;
+			if (*(int*)((byte*)h + 32) == 0)
+			{
+				num5 = 0;
+			}
+			else
+			{
+				num5 = 1;
+			}
+			if ((byte)num5 == 0)
+			{
+				Module1.fvd(h, Module1.fts(h, num4));
+			}
+		}
+		if (*(int*)((byte*)h + 4) == 0)
+		{
+			Module1.FreeStringNodeBlocks(h);
+		}
+	}
+
+	internal unsafe static void FreeStringNodeBlocks(xm* h)
+	{
+		*(int*)((byte*)h + 44) = 0;
+		uint num2 = (uint)(*(int*)((byte*)h + 40));
+		if (num2 != 0u)
+		{
+			CAtlPlex* ptr = (CAtlPlex*)num2;
+			CAtlPlex* ptr2;
+			do
+			{
+				ptr2 = (CAtlPlex*)(*(int*)ptr);
+				Module1.free((void*)ptr);
+				ptr = ptr2;
+			}
+			while (ptr2 != null);
+			*(int*)((byte*)h + 40) = 0;
+		}
+	}
+
+	internal unsafe static xm.CNode* GetOrCreateStringNode(xm* h, CSid* key, uint iBin, uint nHash)
+	{
+		if (*(int*)h == 0 && !Module1.ftn(h, (uint)(*(int*)((byte*)h + 8)), true))
+		{
+			Module1.eys(-2147024882);
+		}
+		return Module1.fve(h, key, iBin, nHash);
+	}
+
+	internal unsafe static void DecrementLockCount(qt* h)
+	{
+		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) - 1;
+	}
+
+	internal unsafe static void IncrementLockCount(qt* h)
+	{
+		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) + 1;
+	}
+
+	internal unsafe static void InitPairHashTable(qt* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
+	{
+		*(float*)((byte*)h + 12) = fOptimalLoad;
+		*(float*)((byte*)h + 16) = fLoThreshold;
+		*(float*)((byte*)h + 20) = fHiThreshold;
+		float binCount = (float)(uint)(*(int*)((byte*)h + 8));
+		uint hiRehash = (uint)((double)binCount * (double)fHiThreshold);
+		*(int*)((byte*)h + 24) = (int)hiRehash;
+		uint loRehash = (uint)((double)binCount * (double)fLoThreshold);
+		*(int*)((byte*)h + 28) = (int)loRehash;
+		if (loRehash < 17u)
+		{
+			*(int*)((byte*)h + 28) = 0;
+		}
+		if (bRehashNow)
+		{
+			uint count = (uint)(*(int*)((byte*)h + 4));
+			if (count > hiRehash || count < (uint)(*(int*)((byte*)h + 28)))
+			{
+				Module1.fvg(h, Module1.fuf(h, count));
+			}
+		}
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool IsLocked(qt* h)
+	{
+		int result;
+		if (*(int*)((byte*)h + 32) == 0)
+		{
+			result = 0;
+		}
+		else
+		{
+			result = 1;
+		}
+		return (byte)result != 0;
+	}
+
+	/// <summary>
+	/// Same removal rules as the other maps, with the link field at +8 and fut run on the pair
+	/// first.
+	/// </summary>
+	internal unsafe static void RemovePairNode(qt* h, qt.CNode* pNode)
+	{
+		if (pNode == null)
+		{
+			Module1.eys(-2147467259);
+		}
+		Module1.fut((qt.CPair*)pNode);
+		*(int*)((byte*)pNode + 8) = *(int*)((byte*)h + 44);
+		*(int*)((byte*)h + 44) = (int)pNode;
+		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
+		uint num4 = (uint)(*(int*)((byte*)h + 4));
+		if (num4 < (uint)(*(int*)((byte*)h + 28)))
+		{
+			int num5;
+			if (*(int*)((byte*)h + 32) == 0)
+			{
+				num5 = 0;
+			}
+			else
+			{
+				num5 = 1;
+			}
+			if ((byte)num5 == 0)
+			{
+				Module1.fvg(h, Module1.fuf(h, num4));
+			}
+		}
+		if (*(int*)((byte*)h + 4) == 0)
+		{
+			Module1.FreePairNodeBlocks(h);
+		}
+	}
+
+	internal unsafe static void FreePairNodeBlocks(qt* h)
+	{
+		*(int*)((byte*)h + 44) = 0;
+		uint num2 = (uint)(*(int*)((byte*)h + 40));
+		if (num2 != 0u)
+		{
+			CAtlPlex* ptr = (CAtlPlex*)num2;
+			CAtlPlex* ptr2;
+			do
+			{
+				ptr2 = (CAtlPlex*)(*(int*)ptr);
+				Module1.free((void*)ptr);
+				ptr = ptr2;
+			}
+			while (ptr2 != null);
+			*(int*)((byte*)h + 40) = 0;
+		}
+	}
+
+	internal unsafe static qt.CNode* GetOrCreatePairNode(qt* h, sbyte* key, uint iBin, uint nHash)
+	{
+		if (*(int*)h == 0 && !Module1.fua(h, (uint)(*(int*)((byte*)h + 8)), true))
+		{
+			Module1.eys(-2147024882);
+		}
+		return Module1.fvh(h, key, iBin, nHash);
+	}
+
+	/// <summary>
+	/// Bit 0 of i decides whether the memory is also deleted. Otherwise only the contents are
+	/// destroyed. h is returned in both cases.
+	/// </summary>
+	internal unsafe static void* DestroyStringNode(xm.CNode* h, uint i)
+	{
+		Module1.fdp((CSid*)h);
+		if ((i & 1u) != 0u)
+		{
+			Module1.delete((void*)h);
+		}
+		return (void*)h;
+	}
+
+	internal unsafe static void* DestroyPairNode(qt.CNode* h, uint i)
+	{
+		Module1.fut((qt.CPair*)h);
+		if ((i & 1u) != 0u)
+		{
+			Module1.delete((void*)h);
+		}
+		return (void*)h;
+	}
+
+	internal unsafe static void DestroyStringNodeContents(xm.CNode* h)
+	{
+		Module1.fdp((CSid*)h);
+	}
+
+	internal unsafe static void DestroyPairNodeContents(qt.CNode* h)
+	{
+		Module1.fut((qt.CPair*)h);
+	}
+
+	internal unsafe static void DestroyStringPairContents(xm.CPair* h)
+	{
+		Module1.fdp((CSid*)h);
+	}
+
+	/// <summary>
+	/// _mbscmp compares by the current multibyte code page, so two strings count as equal only when
+	/// it returns 0 under that code page.
+	/// </summary>
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static bool StringsEqual(sbyte* str1, sbyte* str2)
+	{
+		return (byte)((Module1._mbscmp((byte*)str1, (byte*)str2) == 0) ? 1 : 0) != 0;
+	}
+
+	/// <summary>
+	/// Returns the hash cached in the node, so rehashing does not recompute it from the key.
+	/// </summary>
+	internal unsafe static uint GetNodeHash(xl.CNode* h)
+	{
+		return (uint)(*(int*)((byte*)h + 16));
+	}
+
+	internal unsafe static uint GetStringNodeHash(xm.CNode* h)
+	{
+		return (uint)(*(int*)((byte*)h + 104));
+	}
+
+	internal unsafe static uint GetPairNodeHash(qt.CNode* h)
+	{
+		return (uint)(*(int*)((byte*)h + 12));
+	}
+
+	/// <summary>
+	/// Same threshold rule as InitHashTable, using the stored load factors. Call it after the bin
+	/// count changes.
+	/// </summary>
+	internal unsafe static void RecalculateThresholds(xl* h)
+	{
+		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
+		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
+		uint num4 = (uint)((double)(*(float*)((byte*)h + 16)) * (double)num3);
+		*(int*)((byte*)h + 28) = (int)num4;
+		if (num4 < 17u)
+		{
+			*(int*)((byte*)h + 28) = 0;
+		}
+	}
+
+	internal unsafe static void RecalculateStringThresholds(xm* h)
+	{
+		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
+		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
+		uint num4 = (uint)((double)(*(float*)((byte*)h + 16)) * (double)num3);
+		*(int*)((byte*)h + 28) = (int)num4;
+		if (num4 < 17u)
+		{
+			*(int*)((byte*)h + 28) = 0;
+		}
+	}
+
+	internal unsafe static void RecalculatePairThresholds(qt* h)
+	{
+		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
+		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
+		uint num4 = (uint)((double)(*(float*)((byte*)h + 16)) * (double)num3);
+		*(int*)((byte*)h + 28) = (int)num4;
+		if (num4 < 17u)
+		{
+			*(int*)((byte*)h + 28) = 0;
+		}
+	}
+
+	/// <summary>
+	/// Only bit 0 of i is tested, as in the node destroyers.
+	/// </summary>
+	internal unsafe static void* DestroyDynamicArray(dt* h, uint i)
+	{
+		Module1.ClearString(h);
+		if ((i & 1u) != 0u)
+		{
+			Module1.delete((void*)h);
+		}
+		return (void*)h;
+	}
+
+	internal unsafe static xm.CPair* InitStringPair(xm.CPair* h, CSid* key)
+	{
+		Module1.fdn((CSid*)h, key);
+		return h;
+	}
+
+	/// <summary>
+	/// Stores the caller's pointers without copying the objects, so they must outlive this parser.
+	/// </summary>
+	internal unsafe static void InitActivationFile(ParseActivationFile* h, SystemValues* systemValues, LicenseValues* licenseValues, SoftwareValues* softwareValues, ActivationSettings* options, ProductInfo* productInfo_, [MarshalAs(UnmanagedType.U1)] bool includeRegistryLicenses)
+	{
+		*(int*)h = (int)systemValues;
+		*(int*)((byte*)h + 4) = (int)licenseValues;
+		*(int*)((byte*)h + 8) = (int)softwareValues;
+		*(int*)((byte*)h + 12) = (int)options;
+		*(bool*)((byte*)h + 16) = includeRegistryLicenses;
+		*(int*)((byte*)h + 20) = (int)productInfo_;
+	}
+
+	/// <summary>
+	/// Plain fields are copied by value, and the two dt members at +4 and +32 go through hcb.
+	/// </summary>
+	internal unsafe static SubProduct* CopySubProduct(SubProduct* h, SubProduct* i)
+	{
+		*(int*)h = *(int*)i;
+		Module1.hcb((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
+		Module1.hcb((dt*)((byte*)h + 32), (dt*)((byte*)i + 32));
+		*(int*)((byte*)h + 60) = *(int*)((byte*)i + 60);
+		return h;
+	}
+
+	/// <summary>
+	/// Only offsets 4 and up are written here. The int at offset 0 is not touched.
+	/// </summary>
+	internal unsafe static Product* CopyProduct(Product* h, Product* i)
+	{
+		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
+		Module1.hcb((dt*)((byte*)h + 8), (dt*)((byte*)i + 8));
+		Module1.gzs((sv*)((byte*)h + 36), (sv*)((byte*)i + 36));
+		return h;
+	}
+
+	internal unsafe static iw* AssignValues(iw* h, iw* i)
+	{
+		Module1.gzs((sv*)h, (sv*)i);
+		return h;
+	}
+
+	internal unsafe static void ResetActivationSubProduct(ActivationSubProduct* h)
+	{
+		Module1.ClearString((dt*)((byte*)h + 4));
+	}
+
+	internal unsafe static NetworkAdaptorValues* InitNetworkAdaptor(NetworkAdaptorValues* h)
+	{
+		Module1.CopyString((dt*)((byte*)h + 4));
+		return h;
+	}
+
+	internal unsafe static void ResetNetworkAdaptor(NetworkAdaptorValues* h)
+	{
+		Module1.ClearString((dt*)((byte*)h + 4));
+	}
+
+	internal unsafe static void DestroyAmg(amg* h)
+	{
+		Module1.haw((amr*)h);
+	}
+
+	internal unsafe static void DestroyAmh(amh* h)
+	{
+		Module1.hay((amv*)h);
+	}
+
+	internal unsafe static void DestroyAmk(amk* h)
+	{
+		Module1.haz((amw*)h);
+	}
+
+	internal unsafe static void DestroyAml(aml* h)
+	{
+		Module1.haw((amr*)h);
+	}
+
+	internal unsafe static void DestroyAmm(amm* h)
+	{
+		Module1.haw((amr*)h);
+	}
+
+	internal unsafe static void DestroyAmx(amx* h)
+	{
+		Module1.hbb((amy*)h);
+	}
+
+	[SpecialName]
+	internal unsafe static iw* AssignValuesOperator(iw* h, iw* i)
+	{
+		Module1.hbc((sv*)h, (sv*)i);
+		return h;
+	}
+
+	[SpecialName]
+	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptor(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
+	{
+		*(int*)h = *(int*)i;
+		Module1.gxh((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
+		return h;
+	}
+
+	[SpecialName]
+	internal unsafe static zb* CopyZb(zb* h, zb* i)
+	{
+		*(int*)h = *(int*)i;
+		Module1.fyn((Product*)((byte*)h + 4), (Product*)((byte*)i + 4));
+		return h;
+	}
+
+	internal unsafe static Util.LogWriter* WriteLogText2(Util.LogWriter* h, sbyte* i)
+	{
+		Module1.hbv((jq*)((byte*)h + 8), i);
+		return h;
+	}
+
+	internal unsafe static Util.LogWriter* WriteLogNumber2(Util.LogWriter* h, uint i)
+	{
+		Module1.hbu((jq*)((byte*)h + 8), i);
+		return h;
+	}
+
+	internal unsafe static ActivationSubProduct* CopyActivationSubProduct(ActivationSubProduct* h, ActivationSubProduct* i)
+	{
+		*(int*)h = *(int*)i;
+		Module1.hcb((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
+		*(int*)((byte*)h + 32) = *(int*)((byte*)i + 32);
+		return h;
+	}
+
+	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptorValues(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
+	{
+		*(int*)h = *(int*)i;
+		Module1.hcb((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
+		return h;
+	}
+
+	internal unsafe static void ResetFormatState(anr* h)
+	{
+		Module1.gzp((alo*)((byte*)h + 24));
+	}
+
+	/// <summary>
+	/// Fields up to +20 are copied by value, with +8 being a single byte. The alo member at +24
+	/// goes through hbk.
+	/// </summary>
+	[SpecialName]
+	internal unsafe static anr* CopyFormatState(anr* h, anr* i)
+	{
+		*(int*)h = *(int*)i;
+		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
+		*(sbyte*)((byte*)h + 8) = *(sbyte*)((byte*)i + 8);
+		*(int*)((byte*)h + 12) = *(int*)((byte*)i + 12);
+		*(int*)((byte*)h + 16) = *(int*)((byte*)i + 16);
+		*(int*)((byte*)h + 20) = *(int*)((byte*)i + 20);
+		Module1.hbk((alo*)((byte*)h + 24), (alo*)((byte*)i + 24));
+		return h;
+	}
+}
