@@ -20,8 +20,14 @@ namespace SecondaryRestoreServer
             progressBar1.Minimum = 0;
             progressBar1.Maximum = 9;
             // The install runs on this worker thread, so every control update in DoInstall and
-            // below goes through Invoke to reach the UI thread.
+            // below goes through Invoke to reach the UI thread. OnLoad starts it once the window
+            // handle exists, which Invoke needs.
             thread_ = new Thread(new ThreadStart(this.DoInstall));
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
             thread_.Start();
         }
 
@@ -73,7 +79,7 @@ namespace SecondaryRestoreServer
             string path = Path.GetTempPath();
             // The folder name is fixed, so every run reuses, and overwrites files in, the same
             // folder.
-            path += "SecondaryRestoreServer\\";
+            path = Path.Combine(path, "SecondaryRestoreServer") + Path.DirectorySeparatorChar;
             System.IO.Directory.CreateDirectory(path);
             return path;
         }
@@ -157,7 +163,12 @@ namespace SecondaryRestoreServer
                 AddToLog("Waiting for all instances of VVServer.exe to exit");
                 foreach (Process proc in procs)
                 {
-                    proc.WaitForExit();
+                    // Mono's WaitForExit returns at once for a process that this one did not
+                    // start, so the exit is polled.
+                    while (!proc.HasExited)
+                    {
+                        Thread.Sleep(100);
+                    }
                 }
             }
         }
