@@ -64,7 +64,7 @@ internal partial class Module1 {
     internal static unsafe void UnlockSharedMemScopedLock(SharedMemSingleton.are* self) {
         SharedMemSingleton.CLockable* lockable = *(SharedMemSingleton.CLockable**)self;
         if (lockable != null) {
-            gbt(lockable);
+            UnlockMutex(lockable);
         }
     }
 
@@ -116,7 +116,7 @@ internal partial class Module1 {
 
     internal static unsafe d.__l37.ShowMessages* InitShowMessages(d.__l37.ShowMessages* self, sbyte* expiry, int expiryDays) {
         *(sbyte**)self = expiry;
-        *(int*)((nint)self + 4) = expiryDays;
+        *(int*)((nint)self + sizeof(sbyte*)) = expiryDays;
         return self;
     }
 
@@ -264,5 +264,33 @@ internal partial class Module1 {
     internal static unsafe VBigInt* GetUpgradeBigInt(ActivationDatabaseAccess_Upgrade* self, VBigInt* result) {
         gre(hmb((boost.avx*)((nint)self + 4)), result);
         return result;
+    }
+
+    internal static unsafe void gbt(SharedMemSingleton.CLockable* self) {
+        WaitForSingleObject(*(int*)((nint)self + 4), 0xFFFFFFFFu);
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool gke(ActivationVerificationImpl.InitState* self, ActivationVerificationImpl.InitState* other) {
+        for (int index = 0; index < sizeof(ActivationVerificationImpl.InitState); index++) {
+            if (((byte*)self)[index] != ((byte*)other)[index]) {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal static unsafe bool gkf(ActivationVerificationImpl.InitState* self) {
+        ActivationVerificationImpl.InitState empty = default;
+        return gke(self, &empty);
+    }
+
+    internal static unsafe void gkh(ActivationVerificationImpl.InitState* self, ActivationVerificationImpl.InitState* other) {
+        *self = *other;
+    }
+
+    internal static unsafe void gre(VBigInt* value, VBigInt* result) {
+        *result = *value;
     }
 }

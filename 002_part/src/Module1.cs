@@ -921,6 +921,17 @@ internal partial class Module1
 		return h;
 	}
 
+	/// <summary>
+	/// The assigning form of CopyProduct: the string and values that h held are replaced.
+	/// </summary>
+	internal unsafe static Product* fyn(Product* h, Product* i)
+	{
+		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
+		Module1.gxh((dt*)((byte*)h + 8), (dt*)((byte*)i + 8));
+		Module1.hbc((sv*)((byte*)h + 36), (sv*)((byte*)i + 36));
+		return h;
+	}
+
 	internal unsafe static iw* AssignValues(iw* h, iw* i)
 	{
 		Module1.gzs((sv*)h, (sv*)i);
@@ -1004,7 +1015,7 @@ internal partial class Module1
 
 	internal unsafe static Util.LogWriter* WriteLogNumber2(Util.LogWriter* h, uint i)
 	{
-		Module1.hbu((jq*)((byte*)h + 8), i);
+		Module1.hpa((jq*)((byte*)h + 8), i);
 		return h;
 	}
 
