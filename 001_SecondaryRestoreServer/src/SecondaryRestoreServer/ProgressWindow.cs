@@ -12,6 +12,7 @@ namespace SecondaryRestoreServer
     {
         private Thread thread_;
         private StreamWriter log_;
+        private bool done_;
 
         public ProgressWindow()
         {
@@ -31,6 +32,14 @@ namespace SecondaryRestoreServer
             thread_.Start();
         }
 
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            // A user's close is refused until the worker closes the window itself, since its
+            // Invoke calls need the window until then.
+            e.Cancel = e.CloseReason == CloseReason.UserClosing && !done_;
+            base.OnFormClosing(e);
+        }
+
         private void DoInstall()
         {
             string path;
@@ -42,6 +51,7 @@ namespace SecondaryRestoreServer
             {
                 MessageBox.Show("Failed to create temporary folder.  " + ex.Message + " Setup will now exit.", "Fatal Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 // Closing the only form ends Application.Run, and with it the process.
+                done_ = true;
                 this.Invoke(new MethodInvoker(Close));
                 return;
             }
@@ -71,6 +81,7 @@ namespace SecondaryRestoreServer
                 }
             }
             // Reached on success and on a caught failure alike, so the window always closes.
+            done_ = true;
             this.Invoke(new MethodInvoker(Close));
         }
 
