@@ -19,7 +19,7 @@ namespace SecondaryRestoreServer
             InitializeComponent();
             progressBar1.Value = 0;
             progressBar1.Minimum = 0;
-            progressBar1.Maximum = 9;
+            progressBar1.Maximum = 13;
             // The install runs on this worker thread, so every control update in DoInstall and
             // below goes through Invoke to reach the UI thread. OnLoad starts it once the window
             // handle exists, which Invoke needs.
