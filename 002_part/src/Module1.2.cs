@@ -5,7 +5,7 @@ using System.Text;
 
 internal partial class Module1 {
     internal static unsafe int GetUtf8Length(char* pszSource) {
-        return WideCharToMultiByte(3u, 0u, pszSource, -1, 0, 0, 0, 0) - 1;
+        return WideCharToMultiByte(65001u, 0u, pszSource, -1, 0, 0, 0, 0) - 1;
     }
 
     internal static unsafe Util.LogWriter* WriteLogMessage(Util.LogWriter* self, std.dt* msg) {

@@ -138,8 +138,9 @@ internal partial class Module1
     static int ToLowerAscii(int c) => c >= 'A' && c <= 'Z' ? c + 32 : c;
 
     /// <summary>
-    /// Code page 3, the thread's ANSI code page, is UTF-8 on this runtime. A source length of -1
-    /// takes the text up to and with its NUL; with no target the bytes needed are returned.
+    /// Code page 65001 is UTF-8; any other is taken as the thread's ANSI code page. A source
+    /// length of -1 takes the text up to and with its NUL; with no target the bytes needed are
+    /// returned.
     /// </summary>
     internal static unsafe int WideCharToMultiByte(uint codePage, uint flags, char* source, int sourceLength, int target, int targetSize, int defaultChar, int usedDefaultChar)
     {
@@ -151,7 +152,8 @@ internal partial class Module1
                 sourceLength++;
             }
         }
-        return target == 0 ? Encoding.UTF8.GetByteCount(source, sourceLength) : Encoding.UTF8.GetBytes(source, sourceLength, (byte*)target, targetSize);
+        Encoding encoding = codePage == 65001 ? Encoding.UTF8 : Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage);
+        return target == 0 ? encoding.GetByteCount(source, sourceLength) : encoding.GetBytes(source, sourceLength, (byte*)target, targetSize);
     }
 
     // Critical sections (by address) and mutexes (by handle, kept apart above 2^32) are re-entrant
