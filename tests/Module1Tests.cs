@@ -56,57 +56,57 @@ public unsafe class Module1Tests
     [Fact]
     public void PointerArrayGrowsShrinksAndEmpties()
     {
-        xj* array = New<xj>();
+        AccessAceArray* array = New<AccessAceArray>();
         int* fields = (int*)array;
-        Assert.True(Module1.ResizeArrayXj(array, 3u, 0));
+        Assert.True(Module1.ResizeAccessAceArray(array, 3u, 0));
         Assert.Equal(new[] { 3, 3 }, new[] { fields[1], fields[2] });
         int ace = (int)Module1.calloc(1u, 8u);
         ((int*)fields[0])[2] = ace;
-        Assert.True(Module1.ResizeArrayXj(array, 5u, -1));
+        Assert.True(Module1.ResizeAccessAceArray(array, 5u, -1));
         Assert.Equal(new[] { 5, 7 }, new[] { fields[1], fields[2] });
         Assert.Equal(new[] { 0, 0, ace, 0, 0 }, Enumerable.Range(0, 5).Select(index => ((int*)fields[0])[index]));
-        Assert.True(Module1.ResizeArrayXj(array, 2u, -1));
+        Assert.True(Module1.ResizeAccessAceArray(array, 2u, -1));
         Assert.Equal(new[] { 2, 7 }, new[] { fields[1], fields[2] });
-        Assert.True(Module1.ResizeArrayXj(array, 0u, -1));
+        Assert.True(Module1.ResizeAccessAceArray(array, 0u, -1));
         Assert.Equal(new[] { 0, 0, 0 }, new[] { fields[0], fields[1], fields[2] });
 
-        xk* audit = New<xk>();
-        Assert.True(Module1.ResizeArrayXk(audit, 2u, 10));
+        AuditAceArray* audit = New<AuditAceArray>();
+        Assert.True(Module1.ResizeAuditAceArray(audit, 2u, 10));
         Assert.Equal(new[] { 2, 10 }, new[] { ((int*)audit)[1], ((int*)audit)[2] });
-        Assert.True(Module1.ResizeArrayXk(audit, 0u, -1));
+        Assert.True(Module1.ResizeAuditAceArray(audit, 0u, -1));
         Assert.Equal(0, *(int*)audit);
     }
 
     [Fact]
     public void GrowthStepIsAnEighthOfTheSizeBetweenFourAnd1024()
     {
-        xj* array = New<xj>();
-        Assert.True(Module1.ResizeArrayXj(array, 100u, 0));
-        Assert.True(Module1.EnsureCapacityXj(array, 105u));
+        AccessAceArray* array = New<AccessAceArray>();
+        Assert.True(Module1.ResizeAccessAceArray(array, 100u, 0));
+        Assert.True(Module1.EnsureAccessAceCapacity(array, 105u));
         Assert.Equal(112, ((int*)array)[2]);
-        Assert.True(Module1.EnsureCapacityXj(array, 300u));
+        Assert.True(Module1.EnsureAccessAceCapacity(array, 300u));
         Assert.Equal(300, ((int*)array)[2]);
-        Assert.True(Module1.ResizeArrayXj(array, 20000u, -1));
-        Assert.True(Module1.EnsureCapacityXj(array, 20001u));
+        Assert.True(Module1.ResizeAccessAceArray(array, 20000u, -1));
+        Assert.True(Module1.EnsureAccessAceCapacity(array, 20001u));
         Assert.Equal(21024, ((int*)array)[2]);
-        Assert.False(Module1.EnsureCapacityXj(array, 0x7FFFFFFFu));
+        Assert.False(Module1.EnsureAccessAceCapacity(array, 0x7FFFFFFFu));
         Assert.Equal(21024, ((int*)array)[2]);
     }
 
     [Fact]
     public void CopyFailureThrowsAndTransferHandsOwnershipOn()
     {
-        pj* source = New<pj>();
-        Assert.Throws<ArgumentException>(() => Module1.CopyPjElements(null, source, 1u));
-        Assert.Throws<ArgumentException>(() => Module1.CopyPkElements((pk*)source, null, 1u));
+        AccessAcePtr* source = New<AccessAcePtr>();
+        Assert.Throws<ArgumentException>(() => Module1.CopyAccessAceElements(null, source, 1u));
+        Assert.Throws<ArgumentException>(() => Module1.CopyAuditAceElements((AuditAcePtr*)source, null, 1u));
 
         *(int*)source = 1234;
-        pj* target = New<pj>();
-        Module1.TransferPj(target, source);
+        AccessAcePtr* target = New<AccessAcePtr>();
+        Module1.TransferAccessAce(target, source);
         Assert.Equal(new[] { 0, 1234 }, new[] { *(int*)source, *(int*)target });
-        Module1.TransferPj(target, target);
+        Module1.TransferAccessAce(target, target);
         Assert.Equal(1234, *(int*)target);
-        Assert.Equal(1234, (int)Module1.ReleasePk((pk*)target));
+        Assert.Equal(1234, (int)Module1.ReleaseAuditAce((AuditAcePtr*)target));
         Assert.Equal(0, *(int*)target);
     }
 

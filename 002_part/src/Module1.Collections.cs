@@ -14,7 +14,7 @@ internal partial class Module1
 	/// the unchecked uint product wraps. Source and destination sizes are passed equal, so
 	/// memmove_s copies the whole range.
 	/// </summary>
-	internal unsafe static void CopyPjElements(pj* pDest, pj* pSrc, uint nElements)
+	internal unsafe static void CopyAccessAceElements(AccessAcePtr* pDest, AccessAcePtr* pSrc, uint nElements)
 	{
 		uint num = nElements * 4u;
 		int result = Module1.memmove_s((void*)pDest, num, (void*)pSrc, num);
@@ -38,7 +38,7 @@ internal partial class Module1
 		Module1.eys(-2147467259);
 	}
 
-	internal unsafe static void CopyPkElements(pk* pDest, pk* pSrc, uint nElements)
+	internal unsafe static void CopyAuditAceElements(AuditAcePtr* pDest, AuditAcePtr* pSrc, uint nElements)
 	{
 		uint num = nElements * 4u;
 		int result = Module1.memmove_s((void*)pDest, num, (void*)pSrc, num);
@@ -62,7 +62,7 @@ internal partial class Module1
 	/// into h, so when h and p are the same slot the pointer survives.
 	/// </summary>
 	[SpecialName]
-	internal unsafe static pj* TransferPj(pj* h, pj* p)
+	internal unsafe static AccessAcePtr* TransferAccessAce(AccessAcePtr* h, AccessAcePtr* p)
 	{
 		CDacl.CAccessAce* ptest = (CDacl.CAccessAce*)(*(int*)p);
 		*(int*)p = 0;
@@ -71,7 +71,7 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static pk* TransferPk(pk* h, pk* p)
+	internal unsafe static AuditAcePtr* TransferAuditAce(AuditAcePtr* h, AuditAcePtr* p)
 	{
 		CSacl.CAuditAce* ptest = (CSacl.CAuditAce*)(*(int*)p);
 		*(int*)p = 0;
@@ -80,7 +80,7 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static pm* TransferMapping(pm* h, pm* p)
+	internal unsafe static FileMappingPtr* TransferMapping(FileMappingPtr* h, FileMappingPtr* p)
 	{
 		CAtlFileMappingBase* ptest = (CAtlFileMappingBase*)(*(int*)p);
 		*(int*)p = 0;
@@ -92,14 +92,14 @@ internal partial class Module1
 	/// Hands the stored pointer to the caller and leaves the handle empty. The caller then owns it,
 	/// and the handle will no longer free it.
 	/// </summary>
-	internal unsafe static CSacl.CAuditAce* ReleasePk(pk* h)
+	internal unsafe static CSacl.CAuditAce* ReleaseAuditAce(AuditAcePtr* h)
 	{
 		int ptest = *(int*)h;
 		*(int*)h = 0;
 		return (CSacl.CAuditAce*)ptest;
 	}
 
-	internal unsafe static CAtlFileMappingBase* ReleaseMapping(pm* h)
+	internal unsafe static CAtlFileMappingBase* ReleaseMapping(FileMappingPtr* h)
 	{
 		int ptest = *(int*)h;
 		*(int*)h = 0;
@@ -111,7 +111,7 @@ internal partial class Module1
 	/// current one.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool ResizeArrayXj(xj* h, uint nNewSize, int nGrowBy)
+	internal unsafe static bool ResizeAccessAceArray(AccessAceArray* h, uint nNewSize, int nGrowBy)
 	{
 		if (nGrowBy != -1)
 		{
@@ -124,7 +124,7 @@ internal partial class Module1
 			uint ptest = (uint)(*(int*)h);
 			if (ptest != 0u)
 			{
-				Module1.fst((pj*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.fst((AccessAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = 0;
 			}
@@ -138,11 +138,11 @@ internal partial class Module1
 			uint num4 = (uint)(*(int*)((byte*)h + 4));
 			if (nNewSize > num4)
 			{
-				Module1.fuy((pj*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+				Module1.fuy((AccessAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
 			}
 			else if (num4 > nNewSize)
 			{
-				Module1.fst((pj*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+				Module1.fst((AccessAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
 			}
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
@@ -150,12 +150,12 @@ internal partial class Module1
 		{
 			// If the capacity cannot be reached, the array is left exactly as it was and false is
 			// returned.
-			if (!Module1.EnsureCapacityXj(h, nNewSize))
+			if (!Module1.EnsureAccessAceCapacity(h, nNewSize))
 			{
 				return false;
 			}
 			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
-			Module1.fuy((pj*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			Module1.fuy((AccessAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
 		return true;
@@ -166,7 +166,7 @@ internal partial class Module1
 	/// enough.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool EnsureCapacityXj(xj* h, uint nNewSize)
+	internal unsafe static bool EnsureAccessAceCapacity(AccessAceArray* h, uint nNewSize)
 	{
 		uint num = (uint)(*(int*)((byte*)h + 8));
 		if (nNewSize > num)
@@ -233,14 +233,14 @@ internal partial class Module1
 				{
 					newCapacity = nNewSize;
 				}
-				pj* ptr = (pj*)Module1.calloc(newCapacity, 4u);
+				AccessAcePtr* ptr = (AccessAcePtr*)Module1.calloc(newCapacity, 4u);
 				if (ptr == null)
 				{
 					return false;
 				}
 				// The old buffer is freed only after the new one exists and holds the live
 				// elements, so a failed calloc loses nothing.
-				Module1.CopyPjElements(ptr, (pj*)(*(int*)h), (uint)(*(int*)((byte*)h + 4)));
+				Module1.CopyAccessAceElements(ptr, (AccessAcePtr*)(*(int*)h), (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = (int)ptr;
 				*(int*)((byte*)h + 8) = (int)newCapacity;
@@ -250,7 +250,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool ResizeArrayXk(xk* h, uint nNewSize, int nGrowBy)
+	internal unsafe static bool ResizeAuditAceArray(AuditAceArray* h, uint nNewSize, int nGrowBy)
 	{
 		if (nGrowBy != -1)
 		{
@@ -261,7 +261,7 @@ internal partial class Module1
 			uint ptest = (uint)(*(int*)h);
 			if (ptest != 0u)
 			{
-				Module1.fsw((pk*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.fsw((AuditAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = 0;
 			}
@@ -273,29 +273,29 @@ internal partial class Module1
 			uint num4 = (uint)(*(int*)((byte*)h + 4));
 			if (nNewSize > num4)
 			{
-				Module1.fuz((pk*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+				Module1.fuz((AuditAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
 			}
 			else if (num4 > nNewSize)
 			{
-				Module1.fsw((pk*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+				Module1.fsw((AuditAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
 			}
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
 		else
 		{
-			if (!Module1.EnsureCapacityXk(h, nNewSize))
+			if (!Module1.EnsureAuditAceCapacity(h, nNewSize))
 			{
 				return false;
 			}
 			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
-			Module1.fuz((pk*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			Module1.fuz((AuditAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
 		return true;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool EnsureCapacityXk(xk* h, uint nNewSize)
+	internal unsafe static bool EnsureAuditAceCapacity(AuditAceArray* h, uint nNewSize)
 	{
 		uint num = (uint)(*(int*)((byte*)h + 8));
 		if (nNewSize > num)
@@ -356,12 +356,12 @@ internal partial class Module1
 				{
 					newCapacity = nNewSize;
 				}
-				pk* ptr = (pk*)Module1.calloc(newCapacity, 4u);
+				AuditAcePtr* ptr = (AuditAcePtr*)Module1.calloc(newCapacity, 4u);
 				if (ptr == null)
 				{
 					return false;
 				}
-				Module1.CopyPkElements(ptr, (pk*)(*(int*)h), (uint)(*(int*)((byte*)h + 4)));
+				Module1.CopyAuditAceElements(ptr, (AuditAcePtr*)(*(int*)h), (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = (int)ptr;
 				*(int*)((byte*)h + 8) = (int)newCapacity;

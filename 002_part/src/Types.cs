@@ -78,11 +78,11 @@ namespace DataObjects
 
 namespace VLManager_External
 {
-    internal unsafe struct pj { fixed byte b[4]; }
-    internal unsafe struct pk { fixed byte b[4]; }
-    internal unsafe struct pm { fixed byte b[4]; }
-    internal unsafe struct xj { fixed byte b[16]; }
-    internal unsafe struct xk { fixed byte b[16]; }
+    internal unsafe struct AccessAcePtr { fixed byte b[4]; }
+    internal unsafe struct AuditAcePtr { fixed byte b[4]; }
+    internal unsafe struct FileMappingPtr { fixed byte b[4]; }
+    internal unsafe struct AccessAceArray { fixed byte b[16]; }
+    internal unsafe struct AuditAceArray { fixed byte b[16]; }
     internal unsafe struct _LUID { fixed byte b[8]; }
 
     internal unsafe struct xl

@@ -20,9 +20,9 @@ internal partial class Module1
 {
     internal static void eys(int hr) => Marshal.ThrowExceptionForHR(hr);
 
-    internal static unsafe void fuy(pj* p, uint n) => ClearSlots((int*)p, n);
+    internal static unsafe void fuy(AccessAcePtr* p, uint n) => ClearSlots((int*)p, n);
 
-    internal static unsafe void fuz(pk* p, uint n) => ClearSlots((int*)p, n);
+    internal static unsafe void fuz(AuditAcePtr* p, uint n) => ClearSlots((int*)p, n);
 
     static unsafe void ClearSlots(int* slots, uint n)
     {
@@ -32,9 +32,9 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void fst(pj* p, uint n) => DeleteSlots((uint*)p, n);
+    internal static unsafe void fst(AccessAcePtr* p, uint n) => DeleteSlots((uint*)p, n);
 
-    internal static unsafe void fsw(pk* p, uint n) => DeleteSlots((uint*)p, n);
+    internal static unsafe void fsw(AuditAcePtr* p, uint n) => DeleteSlots((uint*)p, n);
 
     static unsafe void DeleteSlots(uint* slots, uint n)
     {
