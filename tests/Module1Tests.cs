@@ -113,14 +113,14 @@ public unsafe class Module1Tests
     [Fact]
     public void LuidMapGrowsPastHighThresholdAndReusesFreedNodes()
     {
-        xl* map = New<xl>();
+        LuidMap* map = New<LuidMap>();
         int* fields = (int*)map;
         fields[2] = 17;
         fields[9] = 10;
         Module1.InitHashTable(map, 0.75f, 0.25f, 2.25f, false);
         Assert.Equal(new[] { 38, 0 }, new[] { fields[6], fields[7] });
         _LUID key;
-        xl.CNode* node = null;
+        LuidMap.CNode* node = null;
         for (uint hash = 0; hash < 39u; hash++)
         {
             *(uint*)&key = hash;
@@ -141,14 +141,14 @@ public unsafe class Module1Tests
     [Fact]
     public void LuidMapShrinksOnlyUnlockedAndFreesBlocksWithLastNode()
     {
-        xl* map = New<xl>();
+        LuidMap* map = New<LuidMap>();
         int* fields = (int*)map;
         fields[2] = 100;
         fields[9] = 8;
         Module1.InitHashTable(map, 0.75f, 0.25f, 2.25f, false);
         Assert.Equal(new[] { 225, 25 }, new[] { fields[6], fields[7] });
         _LUID key;
-        var nodes = new xl.CNode*[26];
+        var nodes = new LuidMap.CNode*[26];
         for (uint hash = 0; hash < 26u; hash++)
         {
             nodes[hash] = Module1.GetOrCreateNode(map, &key, hash % 100u, hash);
@@ -182,36 +182,36 @@ public unsafe class Module1Tests
     [Fact]
     public void SidAndStringMapsCopyTheirKeysAndFreeBlocksWithLastNode()
     {
-        xm* sids = New<xm>();
+        SidMap* sids = New<SidMap>();
         ((int*)sids)[2] = 17;
         ((int*)sids)[9] = 4;
-        Module1.InitStringHashTable(sids, 0.75f, 0.25f, 2.25f, false);
+        Module1.InitSidHashTable(sids, 0.75f, 0.25f, 2.25f, false);
         CSid* sid = New<CSid>();
         ((int*)sid)[5] = 513;
-        xm.CNode* sidNode = Module1.GetOrCreateStringNode(sids, sid, 3u, 71u);
+        SidMap.CNode* sidNode = Module1.GetOrCreateSidNode(sids, sid, 3u, 71u);
         Assert.Equal(513, ((int*)sidNode)[5]);
-        Assert.Equal(71u, Module1.GetStringNodeHash(sidNode));
+        Assert.Equal(71u, Module1.GetSidNodeHash(sidNode));
         Unlink(sids, sidNode, 100, 104);
-        Module1.RemoveStringNode(sids, sidNode);
+        Module1.RemoveSidNode(sids, sidNode);
         Assert.True(Module1.IsMapEmpty(sids));
         Assert.Equal(new[] { 0, 0 }, new[] { ((int*)sids)[10], ((int*)sids)[11] });
 
-        qt* names = New<qt>();
+        StringMap* names = New<StringMap>();
         ((int*)names)[2] = 17;
         ((int*)names)[9] = 4;
-        Module1.InitPairHashTable(names, 0.75f, 0.25f, 2.25f, false);
+        Module1.InitStringHashTable(names, 0.75f, 0.25f, 2.25f, false);
         sbyte* name = Text("Reports");
-        qt.CNode* first = Module1.GetOrCreatePairNode(names, name, 5u, 22u);
-        qt.CNode* second = Module1.GetOrCreatePairNode(names, Text("Other"), 5u, 39u);
+        StringMap.CNode* first = Module1.GetOrCreateStringNode(names, name, 5u, 22u);
+        StringMap.CNode* second = Module1.GetOrCreateStringNode(names, Text("Other"), 5u, 39u);
         sbyte* key = *(sbyte**)first;
         Assert.True(key != name && Module1.StringsEqual(key, name));
         Assert.False(Module1.StringsEqual(key, Text("reports")));
-        Assert.Equal(22u, Module1.GetPairNodeHash(first));
+        Assert.Equal(22u, Module1.GetStringNodeHash(first));
         Unlink(names, first, 8, 12);
-        Module1.RemovePairNode(names, first);
+        Module1.RemoveStringNode(names, first);
         Assert.Equal(0, *(int*)first);
         Unlink(names, second, 8, 12);
-        Module1.RemovePairNode(names, second);
+        Module1.RemoveStringNode(names, second);
         Assert.Equal(new[] { 0, 0 }, new[] { ((int*)names)[10], ((int*)names)[11] });
     }
 

@@ -371,7 +371,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool IsMapEmpty(xl* h)
+	internal unsafe static bool IsMapEmpty(LuidMap* h)
 	{
 		int result;
 		if (*(int*)((byte*)h + 4) == 0)
@@ -385,12 +385,12 @@ internal partial class Module1
 		return (byte)result != 0;
 	}
 
-	internal unsafe static void DecrementLockCount(xl* h)
+	internal unsafe static void DecrementLockCount(LuidMap* h)
 	{
 		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) - 1;
 	}
 
-	internal unsafe static void IncrementLockCount(xl* h)
+	internal unsafe static void IncrementLockCount(LuidMap* h)
 	{
 		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) + 1;
 	}
@@ -399,7 +399,7 @@ internal partial class Module1
 	/// Map layout: +4 count, +8 bin count, +12/+16/+20 load factors, +24/+28 high/low rehash
 	/// counts, +32 lock count, +40 block list, +44 free-node list.
 	/// </summary>
-	internal unsafe static void InitHashTable(xl* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
+	internal unsafe static void InitHashTable(LuidMap* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
 	{
 		*(float*)((byte*)h + 12) = fOptimalLoad;
 		*(float*)((byte*)h + 16) = fLoThreshold;
@@ -428,7 +428,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool IsLocked(xl* h)
+	internal unsafe static bool IsLocked(LuidMap* h)
 	{
 		int result;
 		if (*(int*)((byte*)h + 32) == 0)
@@ -445,7 +445,7 @@ internal partial class Module1
 	/// <summary>
 	/// Pushes the node onto the free list through its link field at +12, then decrements the count.
 	/// </summary>
-	internal unsafe static void RemoveNode(xl* h, xl.CNode* pNode)
+	internal unsafe static void RemoveNode(LuidMap* h, LuidMap.CNode* pNode)
 	{
 		if (pNode == null)
 		{
@@ -485,7 +485,7 @@ internal partial class Module1
 	/// The free list is cleared first because its nodes live inside the blocks freed below. The
 	/// first word of each block links to the next one.
 	/// </summary>
-	internal unsafe static void FreeNodeBlocks(xl* h)
+	internal unsafe static void FreeNodeBlocks(LuidMap* h)
 	{
 		*(int*)((byte*)h + 44) = 0;
 		uint num2 = (uint)(*(int*)((byte*)h + 40));
@@ -508,7 +508,7 @@ internal partial class Module1
 	/// The bin array is created lazily at the current bin count on first insert. Failure goes to
 	/// eys instead of returning null.
 	/// </summary>
-	internal unsafe static xl.CNode* GetOrCreateNode(xl* h, _LUID* key, uint iBin, uint nHash)
+	internal unsafe static LuidMap.CNode* GetOrCreateNode(LuidMap* h, _LUID* key, uint iBin, uint nHash)
 	{
 		if (*(int*)h == 0 && !Module1.fsz(h, (uint)(*(int*)((byte*)h + 8)), true))
 		{
@@ -518,7 +518,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool IsMapEmpty(xm* h)
+	internal unsafe static bool IsMapEmpty(SidMap* h)
 	{
 		int result;
 		if (*(int*)((byte*)h + 4) == 0)
@@ -532,17 +532,17 @@ internal partial class Module1
 		return (byte)result != 0;
 	}
 
-	internal unsafe static void DecrementLockCount(xm* h)
+	internal unsafe static void DecrementLockCount(SidMap* h)
 	{
 		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) - 1;
 	}
 
-	internal unsafe static void IncrementLockCount(xm* h)
+	internal unsafe static void IncrementLockCount(SidMap* h)
 	{
 		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) + 1;
 	}
 
-	internal unsafe static void InitStringHashTable(xm* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
+	internal unsafe static void InitSidHashTable(SidMap* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
 	{
 		*(float*)((byte*)h + 12) = fOptimalLoad;
 		*(float*)((byte*)h + 16) = fLoThreshold;
@@ -567,7 +567,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool IsLocked(xm* h)
+	internal unsafe static bool IsLocked(SidMap* h)
 	{
 		int result;
 		if (*(int*)((byte*)h + 32) == 0)
@@ -584,7 +584,7 @@ internal partial class Module1
 	/// <summary>
 	/// fdp runs on the node before its link field at +100 is reused for the free list.
 	/// </summary>
-	internal unsafe static void RemoveStringNode(xm* h, xm.CNode* pNode)
+	internal unsafe static void RemoveSidNode(SidMap* h, SidMap.CNode* pNode)
 	{
 		if (pNode == null)
 		{
@@ -613,11 +613,11 @@ internal partial class Module1
 		}
 		if (*(int*)((byte*)h + 4) == 0)
 		{
-			Module1.FreeStringNodeBlocks(h);
+			Module1.FreeSidNodeBlocks(h);
 		}
 	}
 
-	internal unsafe static void FreeStringNodeBlocks(xm* h)
+	internal unsafe static void FreeSidNodeBlocks(SidMap* h)
 	{
 		*(int*)((byte*)h + 44) = 0;
 		uint num2 = (uint)(*(int*)((byte*)h + 40));
@@ -636,7 +636,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static xm.CNode* GetOrCreateStringNode(xm* h, CSid* key, uint iBin, uint nHash)
+	internal unsafe static SidMap.CNode* GetOrCreateSidNode(SidMap* h, CSid* key, uint iBin, uint nHash)
 	{
 		if (*(int*)h == 0 && !Module1.ftn(h, (uint)(*(int*)((byte*)h + 8)), true))
 		{
@@ -645,17 +645,17 @@ internal partial class Module1
 		return Module1.fve(h, key, iBin, nHash);
 	}
 
-	internal unsafe static void DecrementLockCount(qt* h)
+	internal unsafe static void DecrementLockCount(StringMap* h)
 	{
 		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) - 1;
 	}
 
-	internal unsafe static void IncrementLockCount(qt* h)
+	internal unsafe static void IncrementLockCount(StringMap* h)
 	{
 		*(int*)((byte*)h + 32) = *(int*)((byte*)h + 32) + 1;
 	}
 
-	internal unsafe static void InitPairHashTable(qt* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
+	internal unsafe static void InitStringHashTable(StringMap* h, float fOptimalLoad, float fLoThreshold, float fHiThreshold, [MarshalAs(UnmanagedType.U1)] bool bRehashNow)
 	{
 		*(float*)((byte*)h + 12) = fOptimalLoad;
 		*(float*)((byte*)h + 16) = fLoThreshold;
@@ -680,7 +680,7 @@ internal partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool IsLocked(qt* h)
+	internal unsafe static bool IsLocked(StringMap* h)
 	{
 		int result;
 		if (*(int*)((byte*)h + 32) == 0)
@@ -698,13 +698,13 @@ internal partial class Module1
 	/// Same removal rules as the other maps, with the link field at +8 and fut run on the pair
 	/// first.
 	/// </summary>
-	internal unsafe static void RemovePairNode(qt* h, qt.CNode* pNode)
+	internal unsafe static void RemoveStringNode(StringMap* h, StringMap.CNode* pNode)
 	{
 		if (pNode == null)
 		{
 			Module1.eys(-2147467259);
 		}
-		Module1.fut((qt.CPair*)pNode);
+		Module1.fut((StringMap.CPair*)pNode);
 		*(int*)((byte*)pNode + 8) = *(int*)((byte*)h + 44);
 		*(int*)((byte*)h + 44) = (int)pNode;
 		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
@@ -727,11 +727,11 @@ internal partial class Module1
 		}
 		if (*(int*)((byte*)h + 4) == 0)
 		{
-			Module1.FreePairNodeBlocks(h);
+			Module1.FreeStringNodeBlocks(h);
 		}
 	}
 
-	internal unsafe static void FreePairNodeBlocks(qt* h)
+	internal unsafe static void FreeStringNodeBlocks(StringMap* h)
 	{
 		*(int*)((byte*)h + 44) = 0;
 		uint num2 = (uint)(*(int*)((byte*)h + 40));
@@ -750,7 +750,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static qt.CNode* GetOrCreatePairNode(qt* h, sbyte* key, uint iBin, uint nHash)
+	internal unsafe static StringMap.CNode* GetOrCreateStringNode(StringMap* h, sbyte* key, uint iBin, uint nHash)
 	{
 		if (*(int*)h == 0 && !Module1.fua(h, (uint)(*(int*)((byte*)h + 8)), true))
 		{
@@ -763,7 +763,7 @@ internal partial class Module1
 	/// Bit 0 of i decides whether the memory is also deleted. Otherwise only the contents are
 	/// destroyed. h is returned in both cases.
 	/// </summary>
-	internal unsafe static void* DestroyStringNode(xm.CNode* h, uint i)
+	internal unsafe static void* DestroySidNode(SidMap.CNode* h, uint i)
 	{
 		Module1.fdp((CSid*)h);
 		if ((i & 1u) != 0u)
@@ -773,9 +773,9 @@ internal partial class Module1
 		return (void*)h;
 	}
 
-	internal unsafe static void* DestroyPairNode(qt.CNode* h, uint i)
+	internal unsafe static void* DestroyStringNode(StringMap.CNode* h, uint i)
 	{
-		Module1.fut((qt.CPair*)h);
+		Module1.fut((StringMap.CPair*)h);
 		if ((i & 1u) != 0u)
 		{
 			Module1.delete((void*)h);
@@ -783,17 +783,17 @@ internal partial class Module1
 		return (void*)h;
 	}
 
-	internal unsafe static void DestroyStringNodeContents(xm.CNode* h)
+	internal unsafe static void DestroySidNodeContents(SidMap.CNode* h)
 	{
 		Module1.fdp((CSid*)h);
 	}
 
-	internal unsafe static void DestroyPairNodeContents(qt.CNode* h)
+	internal unsafe static void DestroyStringNodeContents(StringMap.CNode* h)
 	{
-		Module1.fut((qt.CPair*)h);
+		Module1.fut((StringMap.CPair*)h);
 	}
 
-	internal unsafe static void DestroyStringPairContents(xm.CPair* h)
+	internal unsafe static void DestroySidPairContents(SidMap.CPair* h)
 	{
 		Module1.fdp((CSid*)h);
 	}
@@ -811,17 +811,17 @@ internal partial class Module1
 	/// <summary>
 	/// Returns the hash cached in the node, so rehashing does not recompute it from the key.
 	/// </summary>
-	internal unsafe static uint GetNodeHash(xl.CNode* h)
+	internal unsafe static uint GetNodeHash(LuidMap.CNode* h)
 	{
 		return (uint)(*(int*)((byte*)h + 16));
 	}
 
-	internal unsafe static uint GetStringNodeHash(xm.CNode* h)
+	internal unsafe static uint GetSidNodeHash(SidMap.CNode* h)
 	{
 		return (uint)(*(int*)((byte*)h + 104));
 	}
 
-	internal unsafe static uint GetPairNodeHash(qt.CNode* h)
+	internal unsafe static uint GetStringNodeHash(StringMap.CNode* h)
 	{
 		return (uint)(*(int*)((byte*)h + 12));
 	}
@@ -830,7 +830,7 @@ internal partial class Module1
 	/// Same threshold rule as InitHashTable, using the stored load factors. Call it after the bin
 	/// count changes.
 	/// </summary>
-	internal unsafe static void RecalculateThresholds(xl* h)
+	internal unsafe static void RecalculateThresholds(LuidMap* h)
 	{
 		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
 		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
@@ -842,7 +842,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void RecalculateStringThresholds(xm* h)
+	internal unsafe static void RecalculateSidThresholds(SidMap* h)
 	{
 		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
 		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
@@ -854,7 +854,7 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void RecalculatePairThresholds(qt* h)
+	internal unsafe static void RecalculateStringThresholds(StringMap* h)
 	{
 		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
 		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
@@ -879,7 +879,7 @@ internal partial class Module1
 		return (void*)h;
 	}
 
-	internal unsafe static xm.CPair* InitStringPair(xm.CPair* h, CSid* key)
+	internal unsafe static SidMap.CPair* InitSidPair(SidMap.CPair* h, CSid* key)
 	{
 		Module1.fdn((CSid*)h, key);
 		return h;

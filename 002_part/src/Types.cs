@@ -85,20 +85,20 @@ namespace VLManager_External
     internal unsafe struct AuditAceArray { fixed byte b[16]; }
     internal unsafe struct _LUID { fixed byte b[8]; }
 
-    internal unsafe struct xl
+    internal unsafe struct LuidMap
     {
         fixed byte b[48];
         internal unsafe struct CNode { fixed byte b[20]; }
     }
 
-    internal unsafe struct xm
+    internal unsafe struct SidMap
     {
         fixed byte b[48];
         internal unsafe struct CNode { fixed byte b[108]; }
         internal unsafe struct CPair { fixed byte b[104]; }
     }
 
-    internal unsafe struct qt
+    internal unsafe struct StringMap
     {
         fixed byte b[48];
         internal unsafe struct CNode { fixed byte b[16]; }

@@ -1,7 +1,7 @@
 // Stand-in for the parts of ATL that Module1 calls: the security ACEs and CSid, file mappings, and
-// the node pools and bins of its three CAtlMap instances (xl, xm, qt). The maps share one layout:
-// +0 bins, +4 count, +8 bin count, +12 optimal load, +24/+28 high/low thresholds, +32 lock count,
-// +36 nodes per block, +40 block list, +44 free-node list.
+// the node pools and bins of its three CAtlMap instances (LuidMap, SidMap, StringMap). The maps
+// share one layout: +0 bins, +4 count, +8 bin count, +12 optimal load, +24/+28 high/low
+// thresholds, +32 lock count, +36 nodes per block, +40 block list, +44 free-node list.
 using System.Runtime.InteropServices;
 using ATL;
 using VLManager_External;
@@ -48,19 +48,19 @@ internal partial class Module1
 
     internal static unsafe void fdp(CSid* h) => *h = default;
 
-    internal static unsafe void fut(qt.CPair* h)
+    internal static unsafe void fut(StringMap.CPair* h)
     {
         free((void*)*(uint*)h);
         *(int*)h = 0;
     }
 
-    internal static unsafe bool fsz(xl* h, uint nBins, bool bAllocNow) => InitBins(h, nBins, bAllocNow);
+    internal static unsafe bool fsz(LuidMap* h, uint nBins, bool bAllocNow) => InitBins(h, nBins, bAllocNow);
 
-    internal static unsafe bool ftn(xm* h, uint nBins, bool bAllocNow) => InitBins((xl*)h, nBins, bAllocNow);
+    internal static unsafe bool ftn(SidMap* h, uint nBins, bool bAllocNow) => InitBins((LuidMap*)h, nBins, bAllocNow);
 
-    internal static unsafe bool fua(qt* h, uint nBins, bool bAllocNow) => InitBins((xl*)h, nBins, bAllocNow);
+    internal static unsafe bool fua(StringMap* h, uint nBins, bool bAllocNow) => InitBins((LuidMap*)h, nBins, bAllocNow);
 
-    static unsafe bool InitBins(xl* h, uint nBins, bool bAllocNow)
+    static unsafe bool InitBins(LuidMap* h, uint nBins, bool bAllocNow)
     {
         free((void*)*(uint*)h);
         *(int*)h = 0;
@@ -78,26 +78,26 @@ internal partial class Module1
         return true;
     }
 
-    internal static unsafe uint fte(xl* h, uint n) => PickBinCount(h, n);
+    internal static unsafe uint fte(LuidMap* h, uint n) => PickBinCount(h, n);
 
-    internal static unsafe uint fts(xm* h, uint n) => PickBinCount((xl*)h, n);
+    internal static unsafe uint fts(SidMap* h, uint n) => PickBinCount((LuidMap*)h, n);
 
-    internal static unsafe uint fuf(qt* h, uint n) => PickBinCount((xl*)h, n);
+    internal static unsafe uint fuf(StringMap* h, uint n) => PickBinCount((LuidMap*)h, n);
 
-    static unsafe uint PickBinCount(xl* h, uint n)
+    static unsafe uint PickBinCount(LuidMap* h, uint n)
     {
         uint nBins = (uint)(n / *(float*)((byte*)h + 12));
         return nBins == 0u ? 1u : nBins;
     }
 
-    internal static unsafe void fva(xl* h, uint nBins) => Rehash(h, nBins, 12, 16);
+    internal static unsafe void fva(LuidMap* h, uint nBins) => Rehash(h, nBins, 12, 16);
 
-    internal static unsafe void fvd(xm* h, uint nBins) => Rehash((xl*)h, nBins, 100, 104);
+    internal static unsafe void fvd(SidMap* h, uint nBins) => Rehash((LuidMap*)h, nBins, 100, 104);
 
-    internal static unsafe void fvg(qt* h, uint nBins) => Rehash((xl*)h, nBins, 8, 12);
+    internal static unsafe void fvg(StringMap* h, uint nBins) => Rehash((LuidMap*)h, nBins, 8, 12);
 
     /// <summary>Moves every node into nBins new bins by its stored hash; without bins only the count changes.</summary>
-    static unsafe void Rehash(xl* h, uint nBins, int link, int hash)
+    static unsafe void Rehash(LuidMap* h, uint nBins, int link, int hash)
     {
         uint* oldBins = (uint*)*(uint*)h;
         if (oldBins != null)
@@ -124,23 +124,23 @@ internal partial class Module1
         RecalculateThresholds(h);
     }
 
-    internal static unsafe xl.CNode* fvb(xl* h, _LUID* key, uint iBin, uint nHash)
+    internal static unsafe LuidMap.CNode* fvb(LuidMap* h, _LUID* key, uint iBin, uint nHash)
     {
-        xl.CNode* node = (xl.CNode*)NewNode(h, iBin, nHash, 20u, 12, 16);
+        LuidMap.CNode* node = (LuidMap.CNode*)NewNode(h, iBin, nHash, 20u, 12, 16);
         *(_LUID*)node = *key;
         return node;
     }
 
-    internal static unsafe xm.CNode* fve(xm* h, CSid* key, uint iBin, uint nHash)
+    internal static unsafe SidMap.CNode* fve(SidMap* h, CSid* key, uint iBin, uint nHash)
     {
-        xm.CNode* node = (xm.CNode*)NewNode((xl*)h, iBin, nHash, 108u, 100, 104);
+        SidMap.CNode* node = (SidMap.CNode*)NewNode((LuidMap*)h, iBin, nHash, 108u, 100, 104);
         fdn((CSid*)node, key);
         return node;
     }
 
-    internal static unsafe qt.CNode* fvh(qt* h, sbyte* key, uint iBin, uint nHash)
+    internal static unsafe StringMap.CNode* fvh(StringMap* h, sbyte* key, uint iBin, uint nHash)
     {
-        qt.CNode* node = (qt.CNode*)NewNode((xl*)h, iBin, nHash, 16u, 8, 12);
+        StringMap.CNode* node = (StringMap.CNode*)NewNode((LuidMap*)h, iBin, nHash, 16u, 8, 12);
         *(int*)node = (int)_strdup(key);
         return node;
     }
@@ -149,7 +149,7 @@ internal partial class Module1
     /// Takes a node from the free list, first allocating a block of nodes when it is empty, links
     /// it into bin iBin and counts it; past the high threshold the map grows unless it is locked.
     /// </summary>
-    static unsafe byte* NewNode(xl* h, uint iBin, uint nHash, uint size, int link, int hash)
+    static unsafe byte* NewNode(LuidMap* h, uint iBin, uint nHash, uint size, int link, int hash)
     {
         byte* map = (byte*)h;
         if (*(int*)(map + 44) == 0)
