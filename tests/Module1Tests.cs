@@ -22,9 +22,9 @@ public unsafe class Module1Tests
         return copy;
     }
 
-    static dt* Str(string text)
+    static basic_string* Str(string text)
     {
-        dt* s = New<dt>();
+        basic_string* s = New<basic_string>();
         *(int*)s = (int)Text(text);
         return s;
     }
@@ -225,7 +225,7 @@ public unsafe class Module1Tests
         Module1.WriteLogText2(log, Text(" id="));
         Module1.WriteLogNumber2(log, 4000000000u);
         Module1.WriteLogMessage(log, Str(" done"));
-        Assert.Equal("count=42 id=4000000000 done", new string(Module1.GetStringData((dt*)((byte*)log + 8))));
+        Assert.Equal("count=42 id=4000000000 done", new string(Module1.GetStringData((basic_string*)((byte*)log + 8))));
         Assert.Equal(new[] { 3, 7 }, new[] { ((int*)log)[0], ((int*)log)[1] });
     }
 
@@ -244,17 +244,17 @@ public unsafe class Module1Tests
     public void ScopedLocksKeepASecondThreadOutUntilUnlocked()
     {
         StaticSingleton.CLockable* section = New<StaticSingleton.CLockable>();
-        StaticSingleton.ard* scope = New<StaticSingleton.ard>();
+        StaticSingleton.ScopedLock* scope = New<StaticSingleton.ScopedLock>();
         Module1.InitStaticScopedLock(scope, section);
         AssertHeldUntil(() => { Module1.LockCriticalSection(section); Module1.UnlockCriticalSection(section); }, () => Module1.DestroyStaticScopedLock(scope));
 
         SharedMemSingleton.CLockable* mutex = New<SharedMemSingleton.CLockable>();
         ((int*)mutex)[1] = 5;
-        SharedMemSingleton.are* held = New<SharedMemSingleton.are>();
+        SharedMemSingleton.ScopedLock* held = New<SharedMemSingleton.ScopedLock>();
         Module1.InitSharedMemScopedLock(held, mutex);
         AssertHeldUntil(() =>
         {
-            SharedMemSingleton.are* other = New<SharedMemSingleton.are>();
+            SharedMemSingleton.ScopedLock* other = New<SharedMemSingleton.ScopedLock>();
             Module1.InitSharedMemScopedLock(other, mutex);
             Module1.UnlockSharedMemScopedLock(other);
         }, () => Module1.UnlockSharedMemScopedLock(held));
@@ -318,7 +318,7 @@ public unsafe class Module1Tests
         Assert.False(Module1.CheckReplicationActivation(replication, New<DataObjects.CustomerDataObject>()));
         Assert.False(Module1.CheckReplicationActivation(replication, New<DataObjects.ComputerDataObject>()));
         Assert.False(Module1.CheckReplicationActivation(replication, New<DataObjects.LocationDataObject>()));
-        dt* message = Str("");
+        basic_string* message = Str("");
         Assert.False(Module1.ValidateModule(New<ActivationVerification>(), Str("Replication"), message));
         Assert.NotEqual("", new string(Module1.GetStringData(message)));
     }

@@ -8,15 +8,15 @@ internal partial class Module1 {
         return WideCharToMultiByte(65001u, 0u, pszSource, -1, 0, 0, 0, 0) - 1;
     }
 
-    internal static unsafe Util.LogWriter* WriteLogMessage(Util.LogWriter* self, std.dt* msg) {
-        hca((std.jq*)((nint)self + 8), msg);
+    internal static unsafe Util.LogWriter* WriteLogMessage(Util.LogWriter* self, std.basic_string* msg) {
+        hca((std.basic_ostream*)((nint)self + 8), msg);
         return self;
     }
 
     internal static unsafe Util.LogWriter* InitLogWriter(Util.LogWriter* self, int category, int module) {
         *(int*)self = category;
         *(int*)((nint)self + 4) = module;
-        gxk((std.iz*)((nint)self + 8), 2, 1);
+        gxk((std.basic_ostringstream*)((nint)self + 8), 2, 1);
         return self;
     }
 
@@ -24,7 +24,7 @@ internal partial class Module1 {
         ReleaseMutex(*(int*)((nint)self + 4));
     }
 
-    internal static unsafe StaticSingleton.ard* InitStaticScopedLock(StaticSingleton.ard* self, StaticSingleton.CLockable* pLockable) {
+    internal static unsafe StaticSingleton.ScopedLock* InitStaticScopedLock(StaticSingleton.ScopedLock* self, StaticSingleton.CLockable* pLockable) {
         *(StaticSingleton.CLockable**)self = pLockable;
         if (pLockable != null) {
             EnterCriticalSection((_RTL_CRITICAL_SECTION*)((nint)pLockable + 4));
@@ -32,14 +32,14 @@ internal partial class Module1 {
         return self;
     }
 
-    internal static unsafe void DestroyStaticScopedLock(StaticSingleton.ard* self) {
+    internal static unsafe void DestroyStaticScopedLock(StaticSingleton.ScopedLock* self) {
         StaticSingleton.CLockable* lockable = *(StaticSingleton.CLockable**)self;
         if (lockable != null) {
             LeaveCriticalSection((_RTL_CRITICAL_SECTION*)((nint)lockable + 4));
         }
     }
 
-    internal static unsafe SharedMemSingleton.are* InitSharedMemScopedLock(SharedMemSingleton.are* self, SharedMemSingleton.CLockable* pLockable) {
+    internal static unsafe SharedMemSingleton.ScopedLock* InitSharedMemScopedLock(SharedMemSingleton.ScopedLock* self, SharedMemSingleton.CLockable* pLockable) {
         *(SharedMemSingleton.CLockable**)self = pLockable;
         if (pLockable != null) {
             gbt(pLockable);
@@ -47,21 +47,21 @@ internal partial class Module1 {
         return self;
     }
 
-    internal static unsafe void LockStaticScopedLock(StaticSingleton.ard* self) {
+    internal static unsafe void LockStaticScopedLock(StaticSingleton.ScopedLock* self) {
         StaticSingleton.CLockable* lockable = *(StaticSingleton.CLockable**)self;
         if (lockable != null) {
             EnterCriticalSection((_RTL_CRITICAL_SECTION*)((nint)lockable + 4));
         }
     }
 
-    internal static unsafe void UnlockStaticScopedLock(StaticSingleton.ard* self) {
+    internal static unsafe void UnlockStaticScopedLock(StaticSingleton.ScopedLock* self) {
         StaticSingleton.CLockable* lockable = *(StaticSingleton.CLockable**)self;
         if (lockable != null) {
             LeaveCriticalSection((_RTL_CRITICAL_SECTION*)((nint)lockable + 4));
         }
     }
 
-    internal static unsafe void UnlockSharedMemScopedLock(SharedMemSingleton.are* self) {
+    internal static unsafe void UnlockSharedMemScopedLock(SharedMemSingleton.ScopedLock* self) {
         SharedMemSingleton.CLockable* lockable = *(SharedMemSingleton.CLockable**)self;
         if (lockable != null) {
             UnlockMutex(lockable);
@@ -76,10 +76,10 @@ internal partial class Module1 {
         EnterCriticalSection((_RTL_CRITICAL_SECTION*)((nint)self + 4));
     }
 
-    internal static unsafe int CompareNoCase(std.dt* s1, std.dt* s2) => _stricmp(GetStringData(s1), GetStringData(s2));
+    internal static unsafe int CompareNoCase(std.basic_string* s1, std.basic_string* s2) => _stricmp(GetStringData(s1), GetStringData(s2));
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsLessNoCase(DataObjects.CaseInsensitiveLessString* self, std.dt* s1, std.dt* s2) {
+    internal static unsafe bool IsLessNoCase(DataObjects.CaseInsensitiveLessString* self, std.basic_string* s1, std.basic_string* s2) {
         return _stricmp(GetStringData(s1), GetStringData(s2)) < 0;
     }
 
@@ -110,7 +110,7 @@ internal partial class Module1 {
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool ValidateModule(ActivationVerification* self, std.dt* moduleOption, std.dt* message) {
+    internal static unsafe bool ValidateModule(ActivationVerification* self, std.basic_string* moduleOption, std.basic_string* message) {
         return giz(self, moduleOption, ValidationTypes.VALIDATION_ALL, message);
     }
 
@@ -138,12 +138,12 @@ internal partial class Module1 {
     }
 
     internal static unsafe Util.LogWriter* WriteLogNumber(Util.LogWriter* self, uint value) {
-        hpa((std.jq*)((nint)self + 8), value);
+        hpa((std.basic_ostream*)((nint)self + 8), value);
         return self;
     }
 
     internal static unsafe Util.LogWriter* WriteLogText(Util.LogWriter* self, sbyte* text) {
-        hbv((std.jq*)((nint)self + 8), text);
+        hbv((std.basic_ostream*)((nint)self + 8), text);
         return self;
     }
 
@@ -248,11 +248,11 @@ internal partial class Module1 {
 
     internal static unsafe ActivationDatabaseAccessMode.Mode GetAccessMode(ActivationDatabaseAccessMode* self) => *(ActivationDatabaseAccessMode.Mode*)self;
 
-    internal static unsafe ValidationStatus ValidateOptions(ActivationOptions* self, ActivationSettings* compareValues, std.dt* message) {
+    internal static unsafe ValidationStatus ValidateOptions(ActivationOptions* self, ActivationSettings* compareValues, std.basic_string* message) {
         return ValidationStatus.VALIDATION_SUCCEEDED;
     }
 
-    internal static unsafe ValidationStatus ValidateSoftwareInfo(SoftwareInfo* self, SoftwareValues* compareValues, std.dt* warningMsg) {
+    internal static unsafe ValidationStatus ValidateSoftwareInfo(SoftwareInfo* self, SoftwareValues* compareValues, std.basic_string* warningMsg) {
         return ValidationStatus.VALIDATION_SUCCEEDED;
     }
 
@@ -262,7 +262,7 @@ internal partial class Module1 {
     }
 
     internal static unsafe VBigInt* GetUpgradeBigInt(ActivationDatabaseAccess_Upgrade* self, VBigInt* result) {
-        gre(hmb((boost.avx*)((nint)self + 4)), result);
+        gre(hmb((boost.shared_ptr*)((nint)self + 4)), result);
         return result;
     }
 

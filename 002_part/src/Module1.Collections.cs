@@ -869,7 +869,7 @@ internal partial class Module1
 	/// <summary>
 	/// Only bit 0 of i is tested, as in the node destroyers.
 	/// </summary>
-	internal unsafe static void* DestroyDynamicArray(dt* h, uint i)
+	internal unsafe static void* DestroyDynamicArray(basic_string* h, uint i)
 	{
 		Module1.ClearString(h);
 		if ((i & 1u) != 0u)
@@ -899,13 +899,13 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Plain fields are copied by value, and the two dt members at +4 and +32 go through hcb.
+	/// Plain fields are copied by value, and the two basic_string members at +4 and +32 go through hcb.
 	/// </summary>
 	internal unsafe static SubProduct* CopySubProduct(SubProduct* h, SubProduct* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.hcb((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
-		Module1.hcb((dt*)((byte*)h + 32), (dt*)((byte*)i + 32));
+		Module1.hcb((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
+		Module1.hcb((basic_string*)((byte*)h + 32), (basic_string*)((byte*)i + 32));
 		*(int*)((byte*)h + 60) = *(int*)((byte*)i + 60);
 		return h;
 	}
@@ -916,8 +916,8 @@ internal partial class Module1
 	internal unsafe static Product* CopyProduct(Product* h, Product* i)
 	{
 		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
-		Module1.hcb((dt*)((byte*)h + 8), (dt*)((byte*)i + 8));
-		Module1.gzs((sv*)((byte*)h + 36), (sv*)((byte*)i + 36));
+		Module1.hcb((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
+		Module1.gzs((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
 		return h;
 	}
 
@@ -927,31 +927,31 @@ internal partial class Module1
 	internal unsafe static Product* fyn(Product* h, Product* i)
 	{
 		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
-		Module1.gxh((dt*)((byte*)h + 8), (dt*)((byte*)i + 8));
-		Module1.hbc((sv*)((byte*)h + 36), (sv*)((byte*)i + 36));
+		Module1.gxh((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
+		Module1.hbc((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
 		return h;
 	}
 
 	internal unsafe static iw* AssignValues(iw* h, iw* i)
 	{
-		Module1.gzs((sv*)h, (sv*)i);
+		Module1.gzs((vector*)h, (vector*)i);
 		return h;
 	}
 
 	internal unsafe static void ResetActivationSubProduct(ActivationSubProduct* h)
 	{
-		Module1.ClearString((dt*)((byte*)h + 4));
+		Module1.ClearString((basic_string*)((byte*)h + 4));
 	}
 
 	internal unsafe static NetworkAdaptorValues* InitNetworkAdaptor(NetworkAdaptorValues* h)
 	{
-		Module1.CopyString((dt*)((byte*)h + 4));
+		Module1.CopyString((basic_string*)((byte*)h + 4));
 		return h;
 	}
 
 	internal unsafe static void ResetNetworkAdaptor(NetworkAdaptorValues* h)
 	{
-		Module1.ClearString((dt*)((byte*)h + 4));
+		Module1.ClearString((basic_string*)((byte*)h + 4));
 	}
 
 	internal unsafe static void DestroyAmg(amg* h)
@@ -987,7 +987,7 @@ internal partial class Module1
 	[SpecialName]
 	internal unsafe static iw* AssignValuesOperator(iw* h, iw* i)
 	{
-		Module1.hbc((sv*)h, (sv*)i);
+		Module1.hbc((vector*)h, (vector*)i);
 		return h;
 	}
 
@@ -995,7 +995,7 @@ internal partial class Module1
 	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptor(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.gxh((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
+		Module1.gxh((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
 		return h;
 	}
 
@@ -1009,20 +1009,20 @@ internal partial class Module1
 
 	internal unsafe static Util.LogWriter* WriteLogText2(Util.LogWriter* h, sbyte* i)
 	{
-		Module1.hbv((jq*)((byte*)h + 8), i);
+		Module1.hbv((basic_ostream*)((byte*)h + 8), i);
 		return h;
 	}
 
 	internal unsafe static Util.LogWriter* WriteLogNumber2(Util.LogWriter* h, uint i)
 	{
-		Module1.hpa((jq*)((byte*)h + 8), i);
+		Module1.hpa((basic_ostream*)((byte*)h + 8), i);
 		return h;
 	}
 
 	internal unsafe static ActivationSubProduct* CopyActivationSubProduct(ActivationSubProduct* h, ActivationSubProduct* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.hcb((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
+		Module1.hcb((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
 		*(int*)((byte*)h + 32) = *(int*)((byte*)i + 32);
 		return h;
 	}
@@ -1030,21 +1030,21 @@ internal partial class Module1
 	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptorValues(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.hcb((dt*)((byte*)h + 4), (dt*)((byte*)i + 4));
+		Module1.hcb((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
 		return h;
 	}
 
-	internal unsafe static void ResetFormatState(anr* h)
+	internal unsafe static void ResetFormatState(stream_format_state* h)
 	{
-		Module1.gzp((alo*)((byte*)h + 24));
+		Module1.gzp((optional*)((byte*)h + 24));
 	}
 
 	/// <summary>
-	/// Fields up to +20 are copied by value, with +8 being a single byte. The alo member at +24
+	/// Fields up to +20 are copied by value, with +8 being a single byte. The optional member at +24
 	/// goes through hbk.
 	/// </summary>
 	[SpecialName]
-	internal unsafe static anr* CopyFormatState(anr* h, anr* i)
+	internal unsafe static stream_format_state* CopyFormatState(stream_format_state* h, stream_format_state* i)
 	{
 		*(int*)h = *(int*)i;
 		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
@@ -1052,7 +1052,7 @@ internal partial class Module1
 		*(int*)((byte*)h + 12) = *(int*)((byte*)i + 12);
 		*(int*)((byte*)h + 16) = *(int*)((byte*)i + 16);
 		*(int*)((byte*)h + 20) = *(int*)((byte*)i + 20);
-		Module1.hbk((alo*)((byte*)h + 24), (alo*)((byte*)i + 24));
+		Module1.hbk((optional*)((byte*)h + 24), (optional*)((byte*)i + 24));
 		return h;
 	}
 }

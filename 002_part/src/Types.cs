@@ -50,13 +50,13 @@ namespace Util
 namespace SharedMemSingleton
 {
     internal unsafe struct CLockable { fixed byte b[8]; }
-    internal unsafe struct are { fixed byte b[4]; }
+    internal unsafe struct ScopedLock { fixed byte b[4]; }
 }
 
 namespace StaticSingleton
 {
     internal unsafe struct CLockable { fixed byte b[28]; }
-    internal unsafe struct ard { fixed byte b[4]; }
+    internal unsafe struct ScopedLock { fixed byte b[4]; }
 }
 
 namespace Replication
@@ -110,7 +110,6 @@ namespace VLManager_External
     internal struct LicenseValues { }
     internal unsafe struct SubProduct { fixed byte b[64]; }
     internal unsafe struct Product { fixed byte b[48]; }
-    internal unsafe struct sv { fixed byte b[12]; }
     internal unsafe struct iw { fixed byte b[12]; }
     internal unsafe struct ActivationSubProduct { fixed byte b[36]; }
     internal unsafe struct NetworkAdaptorValues { fixed byte b[32]; }

@@ -10,7 +10,7 @@ internal partial class Module1
 
     internal static unsafe bool gfu(Replication.CReplicationActivation* self, DataObjects.LocationDataObject* custLocation, DataObjects.TaskDataObject.OperatingMode mode) => false;
 
-    internal static unsafe bool giz(ActivationVerification* self, std.dt* moduleOption, ValidationTypes types, std.dt* message)
+    internal static unsafe bool giz(ActivationVerification* self, std.basic_string* moduleOption, ValidationTypes types, std.basic_string* message)
     {
         fixed (byte* reason = Encoding.ASCII.GetBytes("No activation data to validate the module against.\0"))
         {

@@ -1,6 +1,6 @@
-// Stand-in for the parts of the C++ standard library and boost that Module1 calls: std::string (dt),
-// the output string stream (jq, iz), vectors of 4-byte values, boost's shared pointer (avx) and its
-// optional locale (alo) in the stream format state (anr).
+// Stand-in for the parts of the C++ standard library and boost that Module1 calls: std::string, the
+// output string stream, vectors of 4-byte values, boost's shared pointer and its optional locale in
+// the stream format state.
 using System.Text;
 using boost;
 using std;
@@ -9,34 +9,35 @@ using VLManager_External;
 namespace std
 {
     // +0: the heap copy of the text, NUL-ended.
-    internal unsafe struct dt { fixed byte b[28]; }
-    // A stream holds its text so far as a dt at +0.
-    internal unsafe struct jq { fixed byte b[28]; }
-    internal unsafe struct iz { fixed byte b[28]; }
+    internal unsafe struct basic_string { fixed byte b[28]; }
+    // A stream holds its text so far as a basic_string at +0.
+    internal unsafe struct basic_ostream { fixed byte b[28]; }
+    internal unsafe struct basic_ostringstream { fixed byte b[28]; }
+    internal unsafe struct vector { fixed byte b[12]; }
 }
 
 namespace boost
 {
     // +0 the pointer, +4 its count block.
-    internal unsafe struct avx { fixed byte b[8]; }
+    internal unsafe struct shared_ptr { fixed byte b[8]; }
     // +0 set or not, +4 the locale.
-    internal unsafe struct alo { fixed byte b[8]; }
+    internal unsafe struct optional { fixed byte b[8]; }
 
     namespace io.detail
     {
-        internal unsafe struct anr { fixed byte b[32]; }
+        internal unsafe struct stream_format_state { fixed byte b[32]; }
     }
 }
 
 internal partial class Module1
 {
-    internal static unsafe sbyte* GetStringData(dt* s) => (sbyte*)*(uint*)s;
+    internal static unsafe sbyte* GetStringData(basic_string* s) => (sbyte*)*(uint*)s;
 
-    internal static unsafe void CopyString(dt* s) => *(int*)s = (int)calloc(1u, 1u);
+    internal static unsafe void CopyString(basic_string* s) => *(int*)s = (int)calloc(1u, 1u);
 
-    internal static unsafe void hcb(dt* h, dt* i) => *(int*)h = (int)_strdup(GetStringData(i));
+    internal static unsafe void hcb(basic_string* h, basic_string* i) => *(int*)h = (int)_strdup(GetStringData(i));
 
-    internal static unsafe void gxh(dt* h, dt* i)
+    internal static unsafe void gxh(basic_string* h, basic_string* i)
     {
         if (h != i)
         {
@@ -45,17 +46,17 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void ClearString(dt* s)
+    internal static unsafe void ClearString(basic_string* s)
     {
         free(GetStringData(s));
         *(int*)s = 0;
     }
 
-    internal static unsafe void gxk(iz* s, int mode, int state) => CopyString((dt*)s);
+    internal static unsafe void gxk(basic_ostringstream* s, int mode, int state) => CopyString((basic_string*)s);
 
-    internal static unsafe jq* hbv(jq* s, sbyte* text)
+    internal static unsafe basic_ostream* hbv(basic_ostream* s, sbyte* text)
     {
-        sbyte* old = GetStringData((dt*)s);
+        sbyte* old = GetStringData((basic_string*)s);
         uint length = strlen(old);
         uint added = strlen(text);
         sbyte* joined = (sbyte*)calloc(length + added + 1u, 1u);
@@ -66,9 +67,9 @@ internal partial class Module1
         return s;
     }
 
-    internal static unsafe jq* hca(jq* s, dt* text) => hbv(s, GetStringData(text));
+    internal static unsafe basic_ostream* hca(basic_ostream* s, basic_string* text) => hbv(s, GetStringData(text));
 
-    internal static unsafe jq* hpa(jq* s, uint value)
+    internal static unsafe basic_ostream* hpa(basic_ostream* s, uint value)
     {
         fixed (byte* digits = Encoding.ASCII.GetBytes(value + "\0"))
         {
@@ -77,7 +78,7 @@ internal partial class Module1
     }
 
     // Vectors: +0 first, +4 last, +8 end of storage.
-    internal static unsafe void gzs(sv* h, sv* i)
+    internal static unsafe void gzs(vector* h, vector* i)
     {
         uint bytes = *(uint*)((byte*)i + 4) - *(uint*)i;
         byte* first = (byte*)calloc(bytes, 1u);
@@ -86,7 +87,7 @@ internal partial class Module1
         *(int*)((byte*)h + 4) = *(int*)((byte*)h + 8) = (int)(first + bytes);
     }
 
-    internal static unsafe void hbc(sv* h, sv* i)
+    internal static unsafe void hbc(vector* h, vector* i)
     {
         if (h != i)
         {
@@ -109,9 +110,9 @@ internal partial class Module1
         *(int*)h = *(int*)((byte*)h + 4) = *(int*)((byte*)h + 8) = 0;
     }
 
-    internal static unsafe void gzp(alo* h) => *(int*)h = 0;
+    internal static unsafe void gzp(optional* h) => *(int*)h = 0;
 
-    internal static unsafe void hbk(alo* h, alo* i) => *h = *i;
+    internal static unsafe void hbk(optional* h, optional* i) => *h = *i;
 
-    internal static unsafe VBigInt* hmb(avx* p) => (VBigInt*)*(uint*)p;
+    internal static unsafe VBigInt* hmb(shared_ptr* p) => (VBigInt*)*(uint*)p;
 }
