@@ -9,14 +9,14 @@ internal partial class Module1 {
     }
 
     internal static unsafe Util.LogWriter* WriteLogMessage(Util.LogWriter* self, std.basic_string* msg) {
-        hca((std.basic_ostream*)((nint)self + 8), msg);
+        WriteString((std.basic_ostream*)((nint)self + 8), msg);
         return self;
     }
 
     internal static unsafe Util.LogWriter* InitLogWriter(Util.LogWriter* self, int category, int module) {
         *(int*)self = category;
         *(int*)((nint)self + 4) = module;
-        gxk((std.basic_ostringstream*)((nint)self + 8), 2, 1);
+        InitStringStream((std.basic_ostringstream*)((nint)self + 8), 2, 1);
         return self;
     }
 
@@ -42,7 +42,7 @@ internal partial class Module1 {
     internal static unsafe SharedMemSingleton.ScopedLock* InitSharedMemScopedLock(SharedMemSingleton.ScopedLock* self, SharedMemSingleton.CLockable* pLockable) {
         *(SharedMemSingleton.CLockable**)self = pLockable;
         if (pLockable != null) {
-            gbt(pLockable);
+            LockMutex(pLockable);
         }
         return self;
     }
@@ -125,10 +125,10 @@ internal partial class Module1 {
         bool alreadyInitialized = false;
         if (*(byte*)((nint)self + 836) != 0) {
             ActivationVerificationImpl.InitState* current = (ActivationVerificationImpl.InitState*)((nint)self + 840);
-            alreadyInitialized = gke(current, state) && !gkf(current);
+            alreadyInitialized = InitStatesEqual(current, state) && !IsEmptyInitState(current);
         }
         if (!alreadyInitialized) {
-            gkh((ActivationVerificationImpl.InitState*)((nint)self + 840), state);
+            AssignInitState((ActivationVerificationImpl.InitState*)((nint)self + 840), state);
         }
         return alreadyInitialized;
     }
@@ -138,12 +138,12 @@ internal partial class Module1 {
     }
 
     internal static unsafe Util.LogWriter* WriteLogNumber(Util.LogWriter* self, uint value) {
-        hpa((std.basic_ostream*)((nint)self + 8), value);
+        WriteNumber((std.basic_ostream*)((nint)self + 8), value);
         return self;
     }
 
     internal static unsafe Util.LogWriter* WriteLogText(Util.LogWriter* self, sbyte* text) {
-        hbv((std.basic_ostream*)((nint)self + 8), text);
+        WriteText((std.basic_ostream*)((nint)self + 8), text);
         return self;
     }
 
@@ -262,16 +262,16 @@ internal partial class Module1 {
     }
 
     internal static unsafe VBigInt* GetUpgradeBigInt(ActivationDatabaseAccess_Upgrade* self, VBigInt* result) {
-        gre(hmb((boost.shared_ptr*)((nint)self + 4)), result);
+        CopyBigInt(GetPointer((boost.shared_ptr*)((nint)self + 4)), result);
         return result;
     }
 
-    internal static unsafe void gbt(SharedMemSingleton.CLockable* self) {
+    internal static unsafe void LockMutex(SharedMemSingleton.CLockable* self) {
         WaitForSingleObject(*(int*)((nint)self + 4), 0xFFFFFFFFu);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool gke(ActivationVerificationImpl.InitState* self, ActivationVerificationImpl.InitState* other) {
+    internal static unsafe bool InitStatesEqual(ActivationVerificationImpl.InitState* self, ActivationVerificationImpl.InitState* other) {
         for (int index = 0; index < sizeof(ActivationVerificationImpl.InitState); index++) {
             if (((byte*)self)[index] != ((byte*)other)[index]) {
                 return false;
@@ -281,16 +281,16 @@ internal partial class Module1 {
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool gkf(ActivationVerificationImpl.InitState* self) {
+    internal static unsafe bool IsEmptyInitState(ActivationVerificationImpl.InitState* self) {
         ActivationVerificationImpl.InitState empty = default;
-        return gke(self, &empty);
+        return InitStatesEqual(self, &empty);
     }
 
-    internal static unsafe void gkh(ActivationVerificationImpl.InitState* self, ActivationVerificationImpl.InitState* other) {
+    internal static unsafe void AssignInitState(ActivationVerificationImpl.InitState* self, ActivationVerificationImpl.InitState* other) {
         *self = *other;
     }
 
-    internal static unsafe void gre(VBigInt* value, VBigInt* result) {
+    internal static unsafe void CopyBigInt(VBigInt* value, VBigInt* result) {
         *result = *value;
     }
 }

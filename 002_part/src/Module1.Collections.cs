@@ -24,18 +24,18 @@ internal partial class Module1
 		{
 			return;
 		}
-		// ENOMEM (12) is checked first, so it reaches eys with its own code before the shared
+		// ENOMEM (12) is checked first, so it reaches AtlThrow with its own code before the shared
 		// EINVAL/ERANGE branch.
 		if (result == 12)
 		{
-			Module1.eys(-2147024882);
+			Module1.AtlThrow(-2147024882);
 		}
 		if (result == 12 || result == 22 || result == 34)
 		{
-			Module1.eys(-2147024809);
+			Module1.AtlThrow(-2147024809);
 		}
 		// Any other errno falls through to the generic code.
-		Module1.eys(-2147467259);
+		Module1.AtlThrow(-2147467259);
 	}
 
 	internal unsafe static void CopyAuditAceElements(AuditAcePtr* pDest, AuditAcePtr* pSrc, uint nElements)
@@ -48,13 +48,13 @@ internal partial class Module1
 		}
 		if (result == 12)
 		{
-			Module1.eys(-2147024882);
+			Module1.AtlThrow(-2147024882);
 		}
 		if (result == 12 || result == 22 || result == 34)
 		{
-			Module1.eys(-2147024809);
+			Module1.AtlThrow(-2147024809);
 		}
-		Module1.eys(-2147467259);
+		Module1.AtlThrow(-2147467259);
 	}
 
 	/// <summary>
@@ -117,14 +117,14 @@ internal partial class Module1
 		{
 			*(int*)((byte*)h + 12) = nGrowBy;
 		}
-		// Size 0 releases everything: fst runs over the live elements, the buffer is freed, and
-		// size and capacity both drop to 0.
+		// Size 0 releases everything: CallDestructors runs over the live elements, the buffer is
+		// freed, and size and capacity both drop to 0.
 		if (nNewSize == 0u)
 		{
 			uint ptest = (uint)(*(int*)h);
 			if (ptest != 0u)
 			{
-				Module1.fst((AccessAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.CallDestructors((AccessAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = 0;
 			}
@@ -134,15 +134,15 @@ internal partial class Module1
 		else if (nNewSize <= (uint)(*(int*)((byte*)h + 8)))
 		{
 			// The buffer is already large enough, so only the slots that enter or leave the live
-			// range are touched: fuy for new ones, fst for dropped ones.
+			// range are touched: CallConstructors for new ones, CallDestructors for dropped ones.
 			uint num4 = (uint)(*(int*)((byte*)h + 4));
 			if (nNewSize > num4)
 			{
-				Module1.fuy((AccessAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+				Module1.CallConstructors((AccessAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
 			}
 			else if (num4 > nNewSize)
 			{
-				Module1.fst((AccessAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+				Module1.CallDestructors((AccessAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
 			}
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
@@ -155,7 +155,7 @@ internal partial class Module1
 				return false;
 			}
 			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
-			Module1.fuy((AccessAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			Module1.CallConstructors((AccessAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
 		return true;
@@ -261,7 +261,7 @@ internal partial class Module1
 			uint ptest = (uint)(*(int*)h);
 			if (ptest != 0u)
 			{
-				Module1.fsw((AuditAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.CallDestructors((AuditAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = 0;
 			}
@@ -273,11 +273,11 @@ internal partial class Module1
 			uint num4 = (uint)(*(int*)((byte*)h + 4));
 			if (nNewSize > num4)
 			{
-				Module1.fuz((AuditAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+				Module1.CallConstructors((AuditAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
 			}
 			else if (num4 > nNewSize)
 			{
-				Module1.fsw((AuditAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+				Module1.CallDestructors((AuditAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
 			}
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
@@ -288,7 +288,7 @@ internal partial class Module1
 				return false;
 			}
 			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
-			Module1.fuz((AuditAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			Module1.CallConstructors((AuditAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
 		return true;
@@ -422,7 +422,7 @@ internal partial class Module1
 			uint count = (uint)(*(int*)((byte*)h + 4));
 			if (count > hiRehash || count < (uint)(*(int*)((byte*)h + 28)))
 			{
-				Module1.fva(h, Module1.fte(h, count));
+				Module1.Rehash(h, Module1.PickBinCount(h, count));
 			}
 		}
 	}
@@ -449,7 +449,7 @@ internal partial class Module1
 	{
 		if (pNode == null)
 		{
-			Module1.eys(-2147467259);
+			Module1.AtlThrow(-2147467259);
 		}
 		*(int*)((byte*)pNode + 12) = *(int*)((byte*)h + 44);
 		*(int*)((byte*)h + 44) = (int)pNode;
@@ -470,7 +470,7 @@ internal partial class Module1
 			}
 			if ((byte)num5 == 0)
 			{
-				Module1.fva(h, Module1.fte(h, num4));
+				Module1.Rehash(h, Module1.PickBinCount(h, num4));
 			}
 		}
 		// When the last node goes, every block is freed, including the node just pushed. pNode
@@ -506,15 +506,15 @@ internal partial class Module1
 
 	/// <summary>
 	/// The bin array is created lazily at the current bin count on first insert. Failure goes to
-	/// eys instead of returning null.
+	/// AtlThrow instead of returning null.
 	/// </summary>
 	internal unsafe static LuidMap.CNode* GetOrCreateNode(LuidMap* h, _LUID* key, uint iBin, uint nHash)
 	{
-		if (*(int*)h == 0 && !Module1.fsz(h, (uint)(*(int*)((byte*)h + 8)), true))
+		if (*(int*)h == 0 && !Module1.InitBins(h, (uint)(*(int*)((byte*)h + 8)), true))
 		{
-			Module1.eys(-2147024882);
+			Module1.AtlThrow(-2147024882);
 		}
-		return Module1.fvb(h, key, iBin, nHash);
+		return Module1.NewNode(h, key, iBin, nHash);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -561,7 +561,7 @@ internal partial class Module1
 			uint count = (uint)(*(int*)((byte*)h + 4));
 			if (count > hiRehash || count < (uint)(*(int*)((byte*)h + 28)))
 			{
-				Module1.fvd(h, Module1.fts(h, count));
+				Module1.Rehash(h, Module1.PickBinCount(h, count));
 			}
 		}
 	}
@@ -582,15 +582,15 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// fdp runs on the node before its link field at +100 is reused for the free list.
+	/// DestroySid runs on the node before its link field at +100 is reused for the free list.
 	/// </summary>
 	internal unsafe static void RemoveSidNode(SidMap* h, SidMap.CNode* pNode)
 	{
 		if (pNode == null)
 		{
-			Module1.eys(-2147467259);
+			Module1.AtlThrow(-2147467259);
 		}
-		Module1.fdp((CSid*)pNode);
+		Module1.DestroySid((CSid*)pNode);
 		*(int*)((byte*)pNode + 100) = *(int*)((byte*)h + 44);
 		*(int*)((byte*)h + 44) = (int)pNode;
 		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
@@ -608,7 +608,7 @@ internal partial class Module1
 			}
 			if ((byte)num5 == 0)
 			{
-				Module1.fvd(h, Module1.fts(h, num4));
+				Module1.Rehash(h, Module1.PickBinCount(h, num4));
 			}
 		}
 		if (*(int*)((byte*)h + 4) == 0)
@@ -638,11 +638,11 @@ internal partial class Module1
 
 	internal unsafe static SidMap.CNode* GetOrCreateSidNode(SidMap* h, CSid* key, uint iBin, uint nHash)
 	{
-		if (*(int*)h == 0 && !Module1.ftn(h, (uint)(*(int*)((byte*)h + 8)), true))
+		if (*(int*)h == 0 && !Module1.InitBins(h, (uint)(*(int*)((byte*)h + 8)), true))
 		{
-			Module1.eys(-2147024882);
+			Module1.AtlThrow(-2147024882);
 		}
-		return Module1.fve(h, key, iBin, nHash);
+		return Module1.NewNode(h, key, iBin, nHash);
 	}
 
 	internal unsafe static void DecrementLockCount(StringMap* h)
@@ -674,7 +674,7 @@ internal partial class Module1
 			uint count = (uint)(*(int*)((byte*)h + 4));
 			if (count > hiRehash || count < (uint)(*(int*)((byte*)h + 28)))
 			{
-				Module1.fvg(h, Module1.fuf(h, count));
+				Module1.Rehash(h, Module1.PickBinCount(h, count));
 			}
 		}
 	}
@@ -695,16 +695,16 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Same removal rules as the other maps, with the link field at +8 and fut run on the pair
-	/// first.
+	/// Same removal rules as the other maps, with the link field at +8 and DestroyStringPairContents
+	/// run on the pair first.
 	/// </summary>
 	internal unsafe static void RemoveStringNode(StringMap* h, StringMap.CNode* pNode)
 	{
 		if (pNode == null)
 		{
-			Module1.eys(-2147467259);
+			Module1.AtlThrow(-2147467259);
 		}
-		Module1.fut((StringMap.CPair*)pNode);
+		Module1.DestroyStringPairContents((StringMap.CPair*)pNode);
 		*(int*)((byte*)pNode + 8) = *(int*)((byte*)h + 44);
 		*(int*)((byte*)h + 44) = (int)pNode;
 		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
@@ -722,7 +722,7 @@ internal partial class Module1
 			}
 			if ((byte)num5 == 0)
 			{
-				Module1.fvg(h, Module1.fuf(h, num4));
+				Module1.Rehash(h, Module1.PickBinCount(h, num4));
 			}
 		}
 		if (*(int*)((byte*)h + 4) == 0)
@@ -752,11 +752,11 @@ internal partial class Module1
 
 	internal unsafe static StringMap.CNode* GetOrCreateStringNode(StringMap* h, sbyte* key, uint iBin, uint nHash)
 	{
-		if (*(int*)h == 0 && !Module1.fua(h, (uint)(*(int*)((byte*)h + 8)), true))
+		if (*(int*)h == 0 && !Module1.InitBins(h, (uint)(*(int*)((byte*)h + 8)), true))
 		{
-			Module1.eys(-2147024882);
+			Module1.AtlThrow(-2147024882);
 		}
-		return Module1.fvh(h, key, iBin, nHash);
+		return Module1.NewNode(h, key, iBin, nHash);
 	}
 
 	/// <summary>
@@ -765,7 +765,7 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void* DestroySidNode(SidMap.CNode* h, uint i)
 	{
-		Module1.fdp((CSid*)h);
+		Module1.DestroySid((CSid*)h);
 		if ((i & 1u) != 0u)
 		{
 			Module1.delete((void*)h);
@@ -775,7 +775,7 @@ internal partial class Module1
 
 	internal unsafe static void* DestroyStringNode(StringMap.CNode* h, uint i)
 	{
-		Module1.fut((StringMap.CPair*)h);
+		Module1.DestroyStringPairContents((StringMap.CPair*)h);
 		if ((i & 1u) != 0u)
 		{
 			Module1.delete((void*)h);
@@ -785,17 +785,17 @@ internal partial class Module1
 
 	internal unsafe static void DestroySidNodeContents(SidMap.CNode* h)
 	{
-		Module1.fdp((CSid*)h);
+		Module1.DestroySid((CSid*)h);
 	}
 
 	internal unsafe static void DestroyStringNodeContents(StringMap.CNode* h)
 	{
-		Module1.fut((StringMap.CPair*)h);
+		Module1.DestroyStringPairContents((StringMap.CPair*)h);
 	}
 
 	internal unsafe static void DestroySidPairContents(SidMap.CPair* h)
 	{
-		Module1.fdp((CSid*)h);
+		Module1.DestroySid((CSid*)h);
 	}
 
 	/// <summary>
@@ -881,7 +881,7 @@ internal partial class Module1
 
 	internal unsafe static SidMap.CPair* InitSidPair(SidMap.CPair* h, CSid* key)
 	{
-		Module1.fdn((CSid*)h, key);
+		Module1.CopySid((CSid*)h, key);
 		return h;
 	}
 
@@ -899,13 +899,14 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Plain fields are copied by value, and the two basic_string members at +4 and +32 go through hcb.
+	/// Plain fields are copied by value, and the two basic_string members at +4 and +32 go through
+	/// CopyString.
 	/// </summary>
 	internal unsafe static SubProduct* CopySubProduct(SubProduct* h, SubProduct* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.hcb((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
-		Module1.hcb((basic_string*)((byte*)h + 32), (basic_string*)((byte*)i + 32));
+		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
+		Module1.CopyString((basic_string*)((byte*)h + 32), (basic_string*)((byte*)i + 32));
 		*(int*)((byte*)h + 60) = *(int*)((byte*)i + 60);
 		return h;
 	}
@@ -916,25 +917,25 @@ internal partial class Module1
 	internal unsafe static Product* CopyProduct(Product* h, Product* i)
 	{
 		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
-		Module1.hcb((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
-		Module1.gzs((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
+		Module1.CopyString((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
+		Module1.CopyVector((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
 		return h;
 	}
 
 	/// <summary>
 	/// The assigning form of CopyProduct: the string and values that h held are replaced.
 	/// </summary>
-	internal unsafe static Product* fyn(Product* h, Product* i)
+	internal unsafe static Product* AssignProduct(Product* h, Product* i)
 	{
 		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
-		Module1.gxh((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
-		Module1.hbc((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
+		Module1.AssignString((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
+		Module1.AssignVector((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
 		return h;
 	}
 
 	internal unsafe static iw* AssignValues(iw* h, iw* i)
 	{
-		Module1.gzs((vector*)h, (vector*)i);
+		Module1.CopyVector((vector*)h, (vector*)i);
 		return h;
 	}
 
@@ -945,7 +946,7 @@ internal partial class Module1
 
 	internal unsafe static NetworkAdaptorValues* InitNetworkAdaptor(NetworkAdaptorValues* h)
 	{
-		Module1.CopyString((basic_string*)((byte*)h + 4));
+		Module1.InitString((basic_string*)((byte*)h + 4));
 		return h;
 	}
 
@@ -956,38 +957,38 @@ internal partial class Module1
 
 	internal unsafe static void DestroyAmg(amg* h)
 	{
-		Module1.haw((amr*)h);
+		Module1.DestroyVector((amr*)h);
 	}
 
 	internal unsafe static void DestroyAmh(amh* h)
 	{
-		Module1.hay((amv*)h);
+		Module1.DestroyVector((amv*)h);
 	}
 
 	internal unsafe static void DestroyAmk(amk* h)
 	{
-		Module1.haz((amw*)h);
+		Module1.DestroyVector((amw*)h);
 	}
 
 	internal unsafe static void DestroyAml(aml* h)
 	{
-		Module1.haw((amr*)h);
+		Module1.DestroyVector((amr*)h);
 	}
 
 	internal unsafe static void DestroyAmm(amm* h)
 	{
-		Module1.haw((amr*)h);
+		Module1.DestroyVector((amr*)h);
 	}
 
 	internal unsafe static void DestroyAmx(amx* h)
 	{
-		Module1.hbb((amy*)h);
+		Module1.DestroyVector((amy*)h);
 	}
 
 	[SpecialName]
 	internal unsafe static iw* AssignValuesOperator(iw* h, iw* i)
 	{
-		Module1.hbc((vector*)h, (vector*)i);
+		Module1.AssignVector((vector*)h, (vector*)i);
 		return h;
 	}
 
@@ -995,7 +996,7 @@ internal partial class Module1
 	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptor(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.gxh((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
+		Module1.AssignString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
 		return h;
 	}
 
@@ -1003,26 +1004,26 @@ internal partial class Module1
 	internal unsafe static zb* CopyZb(zb* h, zb* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.fyn((Product*)((byte*)h + 4), (Product*)((byte*)i + 4));
+		Module1.AssignProduct((Product*)((byte*)h + 4), (Product*)((byte*)i + 4));
 		return h;
 	}
 
 	internal unsafe static Util.LogWriter* WriteLogText2(Util.LogWriter* h, sbyte* i)
 	{
-		Module1.hbv((basic_ostream*)((byte*)h + 8), i);
+		Module1.WriteText((basic_ostream*)((byte*)h + 8), i);
 		return h;
 	}
 
 	internal unsafe static Util.LogWriter* WriteLogNumber2(Util.LogWriter* h, uint i)
 	{
-		Module1.hpa((basic_ostream*)((byte*)h + 8), i);
+		Module1.WriteNumber((basic_ostream*)((byte*)h + 8), i);
 		return h;
 	}
 
 	internal unsafe static ActivationSubProduct* CopyActivationSubProduct(ActivationSubProduct* h, ActivationSubProduct* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.hcb((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
+		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
 		*(int*)((byte*)h + 32) = *(int*)((byte*)i + 32);
 		return h;
 	}
@@ -1030,18 +1031,18 @@ internal partial class Module1
 	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptorValues(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
 	{
 		*(int*)h = *(int*)i;
-		Module1.hcb((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
+		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
 		return h;
 	}
 
 	internal unsafe static void ResetFormatState(stream_format_state* h)
 	{
-		Module1.gzp((optional*)((byte*)h + 24));
+		Module1.ResetOptional((optional*)((byte*)h + 24));
 	}
 
 	/// <summary>
 	/// Fields up to +20 are copied by value, with +8 being a single byte. The optional member at +24
-	/// goes through hbk.
+	/// goes through CopyOptional.
 	/// </summary>
 	[SpecialName]
 	internal unsafe static stream_format_state* CopyFormatState(stream_format_state* h, stream_format_state* i)
@@ -1052,7 +1053,7 @@ internal partial class Module1
 		*(int*)((byte*)h + 12) = *(int*)((byte*)i + 12);
 		*(int*)((byte*)h + 16) = *(int*)((byte*)i + 16);
 		*(int*)((byte*)h + 20) = *(int*)((byte*)i + 20);
-		Module1.hbk((optional*)((byte*)h + 24), (optional*)((byte*)i + 24));
+		Module1.CopyOptional((optional*)((byte*)h + 24), (optional*)((byte*)i + 24));
 		return h;
 	}
 }

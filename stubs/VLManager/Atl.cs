@@ -18,11 +18,11 @@ namespace ATL
 
 internal partial class Module1
 {
-    internal static void eys(int hr) => Marshal.ThrowExceptionForHR(hr);
+    internal static void AtlThrow(int hr) => Marshal.ThrowExceptionForHR(hr);
 
-    internal static unsafe void fuy(AccessAcePtr* p, uint n) => ClearSlots((int*)p, n);
+    internal static unsafe void CallConstructors(AccessAcePtr* p, uint n) => ClearSlots((int*)p, n);
 
-    internal static unsafe void fuz(AuditAcePtr* p, uint n) => ClearSlots((int*)p, n);
+    internal static unsafe void CallConstructors(AuditAcePtr* p, uint n) => ClearSlots((int*)p, n);
 
     static unsafe void ClearSlots(int* slots, uint n)
     {
@@ -32,9 +32,9 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void fst(AccessAcePtr* p, uint n) => DeleteSlots((uint*)p, n);
+    internal static unsafe void CallDestructors(AccessAcePtr* p, uint n) => DeleteSlots((uint*)p, n);
 
-    internal static unsafe void fsw(AuditAcePtr* p, uint n) => DeleteSlots((uint*)p, n);
+    internal static unsafe void CallDestructors(AuditAcePtr* p, uint n) => DeleteSlots((uint*)p, n);
 
     static unsafe void DeleteSlots(uint* slots, uint n)
     {
@@ -44,23 +44,21 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void fdn(CSid* h, CSid* i) => *h = *i;
+    internal static unsafe void CopySid(CSid* h, CSid* i) => *h = *i;
 
-    internal static unsafe void fdp(CSid* h) => *h = default;
+    internal static unsafe void DestroySid(CSid* h) => *h = default;
 
-    internal static unsafe void fut(StringMap.CPair* h)
+    internal static unsafe void DestroyStringPairContents(StringMap.CPair* h)
     {
         free((void*)*(uint*)h);
         *(int*)h = 0;
     }
 
-    internal static unsafe bool fsz(LuidMap* h, uint nBins, bool bAllocNow) => InitBins(h, nBins, bAllocNow);
+    internal static unsafe bool InitBins(SidMap* h, uint nBins, bool bAllocNow) => InitBins((LuidMap*)h, nBins, bAllocNow);
 
-    internal static unsafe bool ftn(SidMap* h, uint nBins, bool bAllocNow) => InitBins((LuidMap*)h, nBins, bAllocNow);
+    internal static unsafe bool InitBins(StringMap* h, uint nBins, bool bAllocNow) => InitBins((LuidMap*)h, nBins, bAllocNow);
 
-    internal static unsafe bool fua(StringMap* h, uint nBins, bool bAllocNow) => InitBins((LuidMap*)h, nBins, bAllocNow);
-
-    static unsafe bool InitBins(LuidMap* h, uint nBins, bool bAllocNow)
+    internal static unsafe bool InitBins(LuidMap* h, uint nBins, bool bAllocNow)
     {
         free((void*)*(uint*)h);
         *(int*)h = 0;
@@ -78,23 +76,21 @@ internal partial class Module1
         return true;
     }
 
-    internal static unsafe uint fte(LuidMap* h, uint n) => PickBinCount(h, n);
+    internal static unsafe uint PickBinCount(SidMap* h, uint n) => PickBinCount((LuidMap*)h, n);
 
-    internal static unsafe uint fts(SidMap* h, uint n) => PickBinCount((LuidMap*)h, n);
+    internal static unsafe uint PickBinCount(StringMap* h, uint n) => PickBinCount((LuidMap*)h, n);
 
-    internal static unsafe uint fuf(StringMap* h, uint n) => PickBinCount((LuidMap*)h, n);
-
-    static unsafe uint PickBinCount(LuidMap* h, uint n)
+    internal static unsafe uint PickBinCount(LuidMap* h, uint n)
     {
         uint nBins = (uint)(n / *(float*)((byte*)h + 12));
         return nBins == 0u ? 1u : nBins;
     }
 
-    internal static unsafe void fva(LuidMap* h, uint nBins) => Rehash(h, nBins, 12, 16);
+    internal static unsafe void Rehash(LuidMap* h, uint nBins) => Rehash(h, nBins, 12, 16);
 
-    internal static unsafe void fvd(SidMap* h, uint nBins) => Rehash((LuidMap*)h, nBins, 100, 104);
+    internal static unsafe void Rehash(SidMap* h, uint nBins) => Rehash((LuidMap*)h, nBins, 100, 104);
 
-    internal static unsafe void fvg(StringMap* h, uint nBins) => Rehash((LuidMap*)h, nBins, 8, 12);
+    internal static unsafe void Rehash(StringMap* h, uint nBins) => Rehash((LuidMap*)h, nBins, 8, 12);
 
     /// <summary>Moves every node into nBins new bins by its stored hash; without bins only the count changes.</summary>
     static unsafe void Rehash(LuidMap* h, uint nBins, int link, int hash)
@@ -105,7 +101,7 @@ internal partial class Module1
             uint* bins = (uint*)calloc(nBins, 4u);
             if (bins == null)
             {
-                eys(-2147024882);
+                AtlThrow(-2147024882);
             }
             for (uint index = 0; index < *(uint*)((byte*)h + 8); index++)
             {
@@ -124,21 +120,21 @@ internal partial class Module1
         RecalculateThresholds(h);
     }
 
-    internal static unsafe LuidMap.CNode* fvb(LuidMap* h, _LUID* key, uint iBin, uint nHash)
+    internal static unsafe LuidMap.CNode* NewNode(LuidMap* h, _LUID* key, uint iBin, uint nHash)
     {
         LuidMap.CNode* node = (LuidMap.CNode*)NewNode(h, iBin, nHash, 20u, 12, 16);
         *(_LUID*)node = *key;
         return node;
     }
 
-    internal static unsafe SidMap.CNode* fve(SidMap* h, CSid* key, uint iBin, uint nHash)
+    internal static unsafe SidMap.CNode* NewNode(SidMap* h, CSid* key, uint iBin, uint nHash)
     {
         SidMap.CNode* node = (SidMap.CNode*)NewNode((LuidMap*)h, iBin, nHash, 108u, 100, 104);
-        fdn((CSid*)node, key);
+        CopySid((CSid*)node, key);
         return node;
     }
 
-    internal static unsafe StringMap.CNode* fvh(StringMap* h, sbyte* key, uint iBin, uint nHash)
+    internal static unsafe StringMap.CNode* NewNode(StringMap* h, sbyte* key, uint iBin, uint nHash)
     {
         StringMap.CNode* node = (StringMap.CNode*)NewNode((LuidMap*)h, iBin, nHash, 16u, 8, 12);
         *(int*)node = (int)_strdup(key);
@@ -158,7 +154,7 @@ internal partial class Module1
             byte* block = (byte*)calloc(1u, 4u + nodes * size);
             if (block == null)
             {
-                eys(-2147024882);
+                AtlThrow(-2147024882);
             }
             *(int*)block = *(int*)(map + 40);
             *(int*)(map + 40) = (int)block;

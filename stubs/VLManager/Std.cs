@@ -33,16 +33,16 @@ internal partial class Module1
 {
     internal static unsafe sbyte* GetStringData(basic_string* s) => (sbyte*)*(uint*)s;
 
-    internal static unsafe void CopyString(basic_string* s) => *(int*)s = (int)calloc(1u, 1u);
+    internal static unsafe void InitString(basic_string* s) => *(int*)s = (int)calloc(1u, 1u);
 
-    internal static unsafe void hcb(basic_string* h, basic_string* i) => *(int*)h = (int)_strdup(GetStringData(i));
+    internal static unsafe void CopyString(basic_string* h, basic_string* i) => *(int*)h = (int)_strdup(GetStringData(i));
 
-    internal static unsafe void gxh(basic_string* h, basic_string* i)
+    internal static unsafe void AssignString(basic_string* h, basic_string* i)
     {
         if (h != i)
         {
             ClearString(h);
-            hcb(h, i);
+            CopyString(h, i);
         }
     }
 
@@ -52,9 +52,9 @@ internal partial class Module1
         *(int*)s = 0;
     }
 
-    internal static unsafe void gxk(basic_ostringstream* s, int mode, int state) => CopyString((basic_string*)s);
+    internal static unsafe void InitStringStream(basic_ostringstream* s, int mode, int state) => InitString((basic_string*)s);
 
-    internal static unsafe basic_ostream* hbv(basic_ostream* s, sbyte* text)
+    internal static unsafe basic_ostream* WriteText(basic_ostream* s, sbyte* text)
     {
         sbyte* old = GetStringData((basic_string*)s);
         uint length = strlen(old);
@@ -67,18 +67,18 @@ internal partial class Module1
         return s;
     }
 
-    internal static unsafe basic_ostream* hca(basic_ostream* s, basic_string* text) => hbv(s, GetStringData(text));
+    internal static unsafe basic_ostream* WriteString(basic_ostream* s, basic_string* text) => WriteText(s, GetStringData(text));
 
-    internal static unsafe basic_ostream* hpa(basic_ostream* s, uint value)
+    internal static unsafe basic_ostream* WriteNumber(basic_ostream* s, uint value)
     {
         fixed (byte* digits = Encoding.ASCII.GetBytes(value + "\0"))
         {
-            return hbv(s, (sbyte*)digits);
+            return WriteText(s, (sbyte*)digits);
         }
     }
 
     // Vectors: +0 first, +4 last, +8 end of storage.
-    internal static unsafe void gzs(vector* h, vector* i)
+    internal static unsafe void CopyVector(vector* h, vector* i)
     {
         uint bytes = *(uint*)((byte*)i + 4) - *(uint*)i;
         byte* first = (byte*)calloc(bytes, 1u);
@@ -87,22 +87,22 @@ internal partial class Module1
         *(int*)((byte*)h + 4) = *(int*)((byte*)h + 8) = (int)(first + bytes);
     }
 
-    internal static unsafe void hbc(vector* h, vector* i)
+    internal static unsafe void AssignVector(vector* h, vector* i)
     {
         if (h != i)
         {
             DestroyVector(h);
-            gzs(h, i);
+            CopyVector(h, i);
         }
     }
 
-    internal static unsafe void haw(amr* h) => DestroyVector(h);
+    internal static unsafe void DestroyVector(amr* h) => DestroyVector((void*)h);
 
-    internal static unsafe void hay(amv* h) => DestroyVector(h);
+    internal static unsafe void DestroyVector(amv* h) => DestroyVector((void*)h);
 
-    internal static unsafe void haz(amw* h) => DestroyVector(h);
+    internal static unsafe void DestroyVector(amw* h) => DestroyVector((void*)h);
 
-    internal static unsafe void hbb(amy* h) => DestroyVector(h);
+    internal static unsafe void DestroyVector(amy* h) => DestroyVector((void*)h);
 
     static unsafe void DestroyVector(void* h)
     {
@@ -110,9 +110,9 @@ internal partial class Module1
         *(int*)h = *(int*)((byte*)h + 4) = *(int*)((byte*)h + 8) = 0;
     }
 
-    internal static unsafe void gzp(optional* h) => *(int*)h = 0;
+    internal static unsafe void ResetOptional(optional* h) => *(int*)h = 0;
 
-    internal static unsafe void hbk(optional* h, optional* i) => *h = *i;
+    internal static unsafe void CopyOptional(optional* h, optional* i) => *h = *i;
 
-    internal static unsafe VBigInt* hmb(shared_ptr* p) => (VBigInt*)*(uint*)p;
+    internal static unsafe VBigInt* GetPointer(shared_ptr* p) => (VBigInt*)*(uint*)p;
 }
