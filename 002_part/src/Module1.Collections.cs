@@ -869,7 +869,7 @@ internal partial class Module1
 	/// <summary>
 	/// Only bit 0 of i is tested, as in the node destroyers.
 	/// </summary>
-	internal unsafe static void* DestroyDynamicArray(basic_string* h, uint i)
+	internal unsafe static void* DestroyString(basic_string* h, uint i)
 	{
 		Module1.ClearString(h);
 		if ((i & 1u) != 0u)
