@@ -16,8 +16,8 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void CopyAccessAceElements(AccessAcePtr* pDest, AccessAcePtr* pSrc, uint nElements)
 	{
-		uint num = nElements * 4u;
-		int result = Module1.memmove_s((void*)pDest, num, (void*)pSrc, num);
+		uint bytes = nElements * 4u;
+		int result = Module1.memmove_s(pDest, bytes, pSrc, bytes);
 		// memmove_s returns an errno value. 0 is success, and 80 (STRUNCATE) is also treated as
 		// success.
 		if (result == 0 || result == 80)
@@ -40,8 +40,8 @@ internal partial class Module1
 
 	internal unsafe static void CopyAuditAceElements(AuditAcePtr* pDest, AuditAcePtr* pSrc, uint nElements)
 	{
-		uint num = nElements * 4u;
-		int result = Module1.memmove_s((void*)pDest, num, (void*)pSrc, num);
+		uint bytes = nElements * 4u;
+		int result = Module1.memmove_s(pDest, bytes, pSrc, bytes);
 		if (result == 0 || result == 80)
 		{
 			return;
@@ -64,27 +64,27 @@ internal partial class Module1
 	[SpecialName]
 	internal unsafe static AccessAcePtr* TransferAccessAce(AccessAcePtr* h, AccessAcePtr* p)
 	{
-		CDacl.CAccessAce* ptest = (CDacl.CAccessAce*)(*(int*)p);
+		CDacl.CAccessAce* ace = (CDacl.CAccessAce*)(*(int*)p);
 		*(int*)p = 0;
-		*(int*)h = (int)ptest;
+		*(int*)h = (int)ace;
 		return h;
 	}
 
 	[SpecialName]
 	internal unsafe static AuditAcePtr* TransferAuditAce(AuditAcePtr* h, AuditAcePtr* p)
 	{
-		CSacl.CAuditAce* ptest = (CSacl.CAuditAce*)(*(int*)p);
+		CSacl.CAuditAce* ace = (CSacl.CAuditAce*)(*(int*)p);
 		*(int*)p = 0;
-		*(int*)h = (int)ptest;
+		*(int*)h = (int)ace;
 		return h;
 	}
 
 	[SpecialName]
 	internal unsafe static FileMappingPtr* TransferMapping(FileMappingPtr* h, FileMappingPtr* p)
 	{
-		CAtlFileMappingBase* ptest = (CAtlFileMappingBase*)(*(int*)p);
+		CAtlFileMappingBase* mapping = (CAtlFileMappingBase*)(*(int*)p);
 		*(int*)p = 0;
-		*(int*)h = (int)ptest;
+		*(int*)h = (int)mapping;
 		return h;
 	}
 
@@ -94,16 +94,16 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static CSacl.CAuditAce* ReleaseAuditAce(AuditAcePtr* h)
 	{
-		int ptest = *(int*)h;
+		int ace = *(int*)h;
 		*(int*)h = 0;
-		return (CSacl.CAuditAce*)ptest;
+		return (CSacl.CAuditAce*)ace;
 	}
 
 	internal unsafe static CAtlFileMappingBase* ReleaseMapping(FileMappingPtr* h)
 	{
-		int ptest = *(int*)h;
+		int mapping = *(int*)h;
 		*(int*)h = 0;
-		return (CAtlFileMappingBase*)ptest;
+		return (CAtlFileMappingBase*)mapping;
 	}
 
 	/// <summary>
@@ -121,10 +121,10 @@ internal partial class Module1
 		// freed, and size and capacity both drop to 0.
 		if (nNewSize == 0u)
 		{
-			uint ptest = (uint)(*(int*)h);
-			if (ptest != 0u)
+			uint buffer = (uint)(*(int*)h);
+			if (buffer != 0u)
 			{
-				Module1.CallDestructors((AccessAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.CallDestructors((AccessAcePtr*)buffer, (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = 0;
 			}
@@ -135,14 +135,14 @@ internal partial class Module1
 		{
 			// The buffer is already large enough, so only the slots that enter or leave the live
 			// range are touched: CallConstructors for new ones, CallDestructors for dropped ones.
-			uint num4 = (uint)(*(int*)((byte*)h + 4));
-			if (nNewSize > num4)
+			uint size = (uint)(*(int*)((byte*)h + 4));
+			if (nNewSize > size)
 			{
-				Module1.CallConstructors((AccessAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+				Module1.CallConstructors((AccessAcePtr*)((byte*)(*(int*)h) + size * 4u), nNewSize - size);
 			}
-			else if (num4 > nNewSize)
+			else if (size > nNewSize)
 			{
-				Module1.CallDestructors((AccessAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+				Module1.CallDestructors((AccessAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), size - nNewSize);
 			}
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
@@ -154,8 +154,8 @@ internal partial class Module1
 			{
 				return false;
 			}
-			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
-			Module1.CallConstructors((AccessAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			uint size = (uint)(*(int*)((byte*)h + 4));
+			Module1.CallConstructors((AccessAcePtr*)((byte*)(*(int*)h) + size * 4u), nNewSize - size);
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
 		return true;
@@ -168,66 +168,59 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool EnsureAccessAceCapacity(AccessAceArray* h, uint nNewSize)
 	{
-		uint num = (uint)(*(int*)((byte*)h + 8));
-		if (nNewSize > num)
+		uint capacity = (uint)(*(int*)((byte*)h + 8));
+		if (nNewSize > capacity)
 		{
 			// First allocation uses max(grow step, nNewSize). The pointer is stored even when
 			// calloc fails, and the capacity stays unchanged in that case.
 			if (*(int*)h == 0)
 			{
-				uint ptest = (uint)(*(int*)((byte*)h + 12));
-				uint num2;
-				if (ptest > nNewSize)
+				uint growBy = (uint)(*(int*)((byte*)h + 12));
+				uint newCapacity;
+				if (growBy > nNewSize)
 				{
-					num2 = ptest;
+					newCapacity = growBy;
 				}
 				else
 				{
-					num2 = nNewSize;
+					newCapacity = nNewSize;
 				}
-				void* ptest2 = Module1.calloc(num2, 4u);
-				*(int*)h = (int)ptest2;
-				if (ptest2 == null)
+				void* buffer = Module1.calloc(newCapacity, 4u);
+				*(int*)h = (int)buffer;
+				if (buffer == null)
 				{
 					return false;
 				}
-				*(int*)((byte*)h + 8) = (int)num2;
+				*(int*)((byte*)h + 8) = (int)newCapacity;
 			}
 			else
 			{
-				uint ptest = (uint)(*(int*)((byte*)h + 12));
+				uint growBy = (uint)(*(int*)((byte*)h + 12));
 				// With grow step 0 the step is size/8 clamped to [4, 1024]. Size 16 gives 2,
 				// raised to 4. Size 100 gives 12. Size 20000 gives 2500, capped to 1024.
-				if (ptest == 0u)
+				if (growBy == 0u)
 				{
-					uint num4 = (uint)(*(int*)((byte*)h + 4)) >> 3;
-					uint num2;
-					if (num4 < 4u)
+					uint eighth = (uint)(*(int*)((byte*)h + 4)) >> 3;
+					if (eighth < 4u)
 					{
-						num2 = 4u;
+						growBy = 4u;
+					}
+					else if (eighth > 1024u)
+					{
+						growBy = 1024u;
 					}
 					else
 					{
-						int num5;
-						if (num4 > 1024u)
-						{
-							num5 = 1024;
-						}
-						else
-						{
-							num5 = (int)num4;
-						}
-						num2 = (uint)num5;
+						growBy = eighth;
 					}
-					ptest = num2;
 				}
 				// New capacity is max(nNewSize, capacity + step). With capacity 100, step 12 and
 				// nNewSize 105, it becomes 112.
-				uint num6 = ptest + num;
+				uint grown = growBy + capacity;
 				uint newCapacity;
-				if (nNewSize < num6)
+				if (nNewSize < grown)
 				{
-					newCapacity = num6;
+					newCapacity = grown;
 				}
 				else
 				{
@@ -258,10 +251,10 @@ internal partial class Module1
 		}
 		if (nNewSize == 0u)
 		{
-			uint ptest = (uint)(*(int*)h);
-			if (ptest != 0u)
+			uint buffer = (uint)(*(int*)h);
+			if (buffer != 0u)
 			{
-				Module1.CallDestructors((AuditAcePtr*)ptest, (uint)(*(int*)((byte*)h + 4)));
+				Module1.CallDestructors((AuditAcePtr*)buffer, (uint)(*(int*)((byte*)h + 4)));
 				Module1.free((void*)(*(int*)h));
 				*(int*)h = 0;
 			}
@@ -270,14 +263,14 @@ internal partial class Module1
 		}
 		else if (nNewSize <= (uint)(*(int*)((byte*)h + 8)))
 		{
-			uint num4 = (uint)(*(int*)((byte*)h + 4));
-			if (nNewSize > num4)
+			uint size = (uint)(*(int*)((byte*)h + 4));
+			if (nNewSize > size)
 			{
-				Module1.CallConstructors((AuditAcePtr*)((byte*)(*(int*)h) + num4 * 4u), nNewSize - num4);
+				Module1.CallConstructors((AuditAcePtr*)((byte*)(*(int*)h) + size * 4u), nNewSize - size);
 			}
-			else if (num4 > nNewSize)
+			else if (size > nNewSize)
 			{
-				Module1.CallDestructors((AuditAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), num4 - nNewSize);
+				Module1.CallDestructors((AuditAcePtr*)((byte*)(*(int*)h) + nNewSize * 4u), size - nNewSize);
 			}
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
@@ -287,8 +280,8 @@ internal partial class Module1
 			{
 				return false;
 			}
-			uint ptest2 = (uint)(*(int*)((byte*)h + 4));
-			Module1.CallConstructors((AuditAcePtr*)((byte*)(*(int*)h) + ptest2 * 4u), nNewSize - ptest2);
+			uint size = (uint)(*(int*)((byte*)h + 4));
+			Module1.CallConstructors((AuditAcePtr*)((byte*)(*(int*)h) + size * 4u), nNewSize - size);
 			*(int*)((byte*)h + 4) = (int)nNewSize;
 		}
 		return true;
@@ -297,60 +290,53 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool EnsureAuditAceCapacity(AuditAceArray* h, uint nNewSize)
 	{
-		uint num = (uint)(*(int*)((byte*)h + 8));
-		if (nNewSize > num)
+		uint capacity = (uint)(*(int*)((byte*)h + 8));
+		if (nNewSize > capacity)
 		{
 			if (*(int*)h == 0)
 			{
-				uint ptest = (uint)(*(int*)((byte*)h + 12));
-				uint num2;
-				if (ptest > nNewSize)
+				uint growBy = (uint)(*(int*)((byte*)h + 12));
+				uint newCapacity;
+				if (growBy > nNewSize)
 				{
-					num2 = ptest;
+					newCapacity = growBy;
 				}
 				else
 				{
-					num2 = nNewSize;
+					newCapacity = nNewSize;
 				}
-				void* ptest2 = Module1.calloc(num2, 4u);
-				*(int*)h = (int)ptest2;
-				if (ptest2 == null)
+				void* buffer = Module1.calloc(newCapacity, 4u);
+				*(int*)h = (int)buffer;
+				if (buffer == null)
 				{
 					return false;
 				}
-				*(int*)((byte*)h + 8) = (int)num2;
+				*(int*)((byte*)h + 8) = (int)newCapacity;
 			}
 			else
 			{
-				uint ptest = (uint)(*(int*)((byte*)h + 12));
-				if (ptest == 0u)
+				uint growBy = (uint)(*(int*)((byte*)h + 12));
+				if (growBy == 0u)
 				{
-					uint num4 = (uint)(*(int*)((byte*)h + 4)) >> 3;
-					uint num2;
-					if (num4 < 4u)
+					uint eighth = (uint)(*(int*)((byte*)h + 4)) >> 3;
+					if (eighth < 4u)
 					{
-						num2 = 4u;
+						growBy = 4u;
+					}
+					else if (eighth > 1024u)
+					{
+						growBy = 1024u;
 					}
 					else
 					{
-						int num5;
-						if (num4 > 1024u)
-						{
-							num5 = 1024;
-						}
-						else
-						{
-							num5 = (int)num4;
-						}
-						num2 = (uint)num5;
+						growBy = eighth;
 					}
-					ptest = num2;
 				}
-				uint num6 = ptest + num;
+				uint grown = growBy + capacity;
 				uint newCapacity;
-				if (nNewSize < num6)
+				if (nNewSize < grown)
 				{
-					newCapacity = num6;
+					newCapacity = grown;
 				}
 				else
 				{
@@ -373,16 +359,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsMapEmpty(LuidMap* h)
 	{
-		int result;
-		if (*(int*)((byte*)h + 4) == 0)
-		{
-			result = 1;
-		}
-		else
-		{
-			result = 0;
-		}
-		return (byte)result != 0;
+		return *(int*)((byte*)h + 4) == 0;
 	}
 
 	internal unsafe static void DecrementLockCount(LuidMap* h)
@@ -430,16 +407,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsLocked(LuidMap* h)
 	{
-		int result;
-		if (*(int*)((byte*)h + 32) == 0)
-		{
-			result = 0;
-		}
-		else
-		{
-			result = 1;
-		}
-		return (byte)result != 0;
+		return *(int*)((byte*)h + 32) != 0;
 	}
 
 	/// <summary>
@@ -454,23 +422,14 @@ internal partial class Module1
 		*(int*)((byte*)pNode + 12) = *(int*)((byte*)h + 44);
 		*(int*)((byte*)h + 44) = (int)pNode;
 		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
-		uint num4 = (uint)(*(int*)((byte*)h + 4));
+		uint count = (uint)(*(int*)((byte*)h + 4));
 		// A shrink rehash happens only while the lock count is 0, so an iteration that has raised
 		// the lock sees stable bins.
-		if (num4 < (uint)(*(int*)((byte*)h + 28)))
+		if (count < (uint)(*(int*)((byte*)h + 28)))
 		{
-			int num5;
 			if (*(int*)((byte*)h + 32) == 0)
 			{
-				num5 = 0;
-			}
-			else
-			{
-				num5 = 1;
-			}
-			if ((byte)num5 == 0)
-			{
-				Module1.Rehash(h, Module1.PickBinCount(h, num4));
+				Module1.Rehash(h, Module1.PickBinCount(h, count));
 			}
 		}
 		// When the last node goes, every block is freed, including the node just pushed. pNode
@@ -488,18 +447,18 @@ internal partial class Module1
 	internal unsafe static void FreeNodeBlocks(LuidMap* h)
 	{
 		*(int*)((byte*)h + 44) = 0;
-		uint num2 = (uint)(*(int*)((byte*)h + 40));
-		if (num2 != 0u)
+		uint blocks = (uint)(*(int*)((byte*)h + 40));
+		if (blocks != 0u)
 		{
-			CAtlPlex* ptr = (CAtlPlex*)num2;
-			CAtlPlex* ptr2;
+			CAtlPlex* block = (CAtlPlex*)blocks;
+			CAtlPlex* next;
 			do
 			{
-				ptr2 = (CAtlPlex*)(*(int*)ptr);
-				Module1.free((void*)ptr);
-				ptr = ptr2;
+				next = (CAtlPlex*)(*(int*)block);
+				Module1.free(block);
+				block = next;
 			}
-			while (ptr2 != null);
+			while (next != null);
 			*(int*)((byte*)h + 40) = 0;
 		}
 	}
@@ -520,16 +479,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsMapEmpty(SidMap* h)
 	{
-		int result;
-		if (*(int*)((byte*)h + 4) == 0)
-		{
-			result = 1;
-		}
-		else
-		{
-			result = 0;
-		}
-		return (byte)result != 0;
+		return *(int*)((byte*)h + 4) == 0;
 	}
 
 	internal unsafe static void DecrementLockCount(SidMap* h)
@@ -569,16 +519,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsLocked(SidMap* h)
 	{
-		int result;
-		if (*(int*)((byte*)h + 32) == 0)
-		{
-			result = 0;
-		}
-		else
-		{
-			result = 1;
-		}
-		return (byte)result != 0;
+		return *(int*)((byte*)h + 32) != 0;
 	}
 
 	/// <summary>
@@ -594,21 +535,12 @@ internal partial class Module1
 		*(int*)((byte*)pNode + 100) = *(int*)((byte*)h + 44);
 		*(int*)((byte*)h + 44) = (int)pNode;
 		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
-		uint num4 = (uint)(*(int*)((byte*)h + 4));
-		if (num4 < (uint)(*(int*)((byte*)h + 28)))
+		uint count = (uint)(*(int*)((byte*)h + 4));
+		if (count < (uint)(*(int*)((byte*)h + 28)))
 		{
-			int num5;
 			if (*(int*)((byte*)h + 32) == 0)
 			{
-				num5 = 0;
-			}
-			else
-			{
-				num5 = 1;
-			}
-			if ((byte)num5 == 0)
-			{
-				Module1.Rehash(h, Module1.PickBinCount(h, num4));
+				Module1.Rehash(h, Module1.PickBinCount(h, count));
 			}
 		}
 		if (*(int*)((byte*)h + 4) == 0)
@@ -620,18 +552,18 @@ internal partial class Module1
 	internal unsafe static void FreeSidNodeBlocks(SidMap* h)
 	{
 		*(int*)((byte*)h + 44) = 0;
-		uint num2 = (uint)(*(int*)((byte*)h + 40));
-		if (num2 != 0u)
+		uint blocks = (uint)(*(int*)((byte*)h + 40));
+		if (blocks != 0u)
 		{
-			CAtlPlex* ptr = (CAtlPlex*)num2;
-			CAtlPlex* ptr2;
+			CAtlPlex* block = (CAtlPlex*)blocks;
+			CAtlPlex* next;
 			do
 			{
-				ptr2 = (CAtlPlex*)(*(int*)ptr);
-				Module1.free((void*)ptr);
-				ptr = ptr2;
+				next = (CAtlPlex*)(*(int*)block);
+				Module1.free(block);
+				block = next;
 			}
-			while (ptr2 != null);
+			while (next != null);
 			*(int*)((byte*)h + 40) = 0;
 		}
 	}
@@ -682,16 +614,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool IsLocked(StringMap* h)
 	{
-		int result;
-		if (*(int*)((byte*)h + 32) == 0)
-		{
-			result = 0;
-		}
-		else
-		{
-			result = 1;
-		}
-		return (byte)result != 0;
+		return *(int*)((byte*)h + 32) != 0;
 	}
 
 	/// <summary>
@@ -708,21 +631,12 @@ internal partial class Module1
 		*(int*)((byte*)pNode + 8) = *(int*)((byte*)h + 44);
 		*(int*)((byte*)h + 44) = (int)pNode;
 		*(int*)((byte*)h + 4) = *(int*)((byte*)h + 4) - 1;
-		uint num4 = (uint)(*(int*)((byte*)h + 4));
-		if (num4 < (uint)(*(int*)((byte*)h + 28)))
+		uint count = (uint)(*(int*)((byte*)h + 4));
+		if (count < (uint)(*(int*)((byte*)h + 28)))
 		{
-			int num5;
 			if (*(int*)((byte*)h + 32) == 0)
 			{
-				num5 = 0;
-			}
-			else
-			{
-				num5 = 1;
-			}
-			if ((byte)num5 == 0)
-			{
-				Module1.Rehash(h, Module1.PickBinCount(h, num4));
+				Module1.Rehash(h, Module1.PickBinCount(h, count));
 			}
 		}
 		if (*(int*)((byte*)h + 4) == 0)
@@ -734,18 +648,18 @@ internal partial class Module1
 	internal unsafe static void FreeStringNodeBlocks(StringMap* h)
 	{
 		*(int*)((byte*)h + 44) = 0;
-		uint num2 = (uint)(*(int*)((byte*)h + 40));
-		if (num2 != 0u)
+		uint blocks = (uint)(*(int*)((byte*)h + 40));
+		if (blocks != 0u)
 		{
-			CAtlPlex* ptr = (CAtlPlex*)num2;
-			CAtlPlex* ptr2;
+			CAtlPlex* block = (CAtlPlex*)blocks;
+			CAtlPlex* next;
 			do
 			{
-				ptr2 = (CAtlPlex*)(*(int*)ptr);
-				Module1.free((void*)ptr);
-				ptr = ptr2;
+				next = (CAtlPlex*)(*(int*)block);
+				Module1.free(block);
+				block = next;
 			}
-			while (ptr2 != null);
+			while (next != null);
 			*(int*)((byte*)h + 40) = 0;
 		}
 	}
@@ -768,9 +682,9 @@ internal partial class Module1
 		Module1.DestroySid((CSid*)h);
 		if ((i & 1u) != 0u)
 		{
-			Module1.delete((void*)h);
+			Module1.delete(h);
 		}
-		return (void*)h;
+		return h;
 	}
 
 	internal unsafe static void* DestroyStringNode(StringMap.CNode* h, uint i)
@@ -778,9 +692,9 @@ internal partial class Module1
 		Module1.DestroyStringPairContents((StringMap.CPair*)h);
 		if ((i & 1u) != 0u)
 		{
-			Module1.delete((void*)h);
+			Module1.delete(h);
 		}
-		return (void*)h;
+		return h;
 	}
 
 	internal unsafe static void DestroySidNodeContents(SidMap.CNode* h)
@@ -805,7 +719,7 @@ internal partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal unsafe static bool StringsEqual(sbyte* str1, sbyte* str2)
 	{
-		return (byte)((Module1._mbscmp((byte*)str1, (byte*)str2) == 0) ? 1 : 0) != 0;
+		return Module1._mbscmp((byte*)str1, (byte*)str2) == 0;
 	}
 
 	/// <summary>
@@ -832,11 +746,11 @@ internal partial class Module1
 	/// </summary>
 	internal unsafe static void RecalculateThresholds(LuidMap* h)
 	{
-		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
-		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
-		uint num4 = (uint)((double)(*(float*)((byte*)h + 16)) * (double)num3);
-		*(int*)((byte*)h + 28) = (int)num4;
-		if (num4 < 17u)
+		float binCount = (float)(uint)(*(int*)((byte*)h + 8));
+		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)binCount);
+		uint loRehash = (uint)((double)(*(float*)((byte*)h + 16)) * (double)binCount);
+		*(int*)((byte*)h + 28) = (int)loRehash;
+		if (loRehash < 17u)
 		{
 			*(int*)((byte*)h + 28) = 0;
 		}
@@ -844,11 +758,11 @@ internal partial class Module1
 
 	internal unsafe static void RecalculateSidThresholds(SidMap* h)
 	{
-		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
-		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
-		uint num4 = (uint)((double)(*(float*)((byte*)h + 16)) * (double)num3);
-		*(int*)((byte*)h + 28) = (int)num4;
-		if (num4 < 17u)
+		float binCount = (float)(uint)(*(int*)((byte*)h + 8));
+		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)binCount);
+		uint loRehash = (uint)((double)(*(float*)((byte*)h + 16)) * (double)binCount);
+		*(int*)((byte*)h + 28) = (int)loRehash;
+		if (loRehash < 17u)
 		{
 			*(int*)((byte*)h + 28) = 0;
 		}
@@ -856,11 +770,11 @@ internal partial class Module1
 
 	internal unsafe static void RecalculateStringThresholds(StringMap* h)
 	{
-		float num3 = (float)(uint)(*(int*)((byte*)h + 8));
-		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)num3);
-		uint num4 = (uint)((double)(*(float*)((byte*)h + 16)) * (double)num3);
-		*(int*)((byte*)h + 28) = (int)num4;
-		if (num4 < 17u)
+		float binCount = (float)(uint)(*(int*)((byte*)h + 8));
+		*(uint*)((byte*)h + 24) = (uint)((double)(*(float*)((byte*)h + 20)) * (double)binCount);
+		uint loRehash = (uint)((double)(*(float*)((byte*)h + 16)) * (double)binCount);
+		*(int*)((byte*)h + 28) = (int)loRehash;
+		if (loRehash < 17u)
 		{
 			*(int*)((byte*)h + 28) = 0;
 		}
@@ -874,9 +788,9 @@ internal partial class Module1
 		Module1.ClearString(h);
 		if ((i & 1u) != 0u)
 		{
-			Module1.delete((void*)h);
+			Module1.delete(h);
 		}
-		return (void*)h;
+		return h;
 	}
 
 	internal unsafe static SidMap.CPair* InitSidPair(SidMap.CPair* h, CSid* key)
