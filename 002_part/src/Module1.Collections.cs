@@ -674,23 +674,23 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Bit 0 of i decides whether the memory is also deleted. Otherwise only the contents are
+	/// Bit 0 of flags decides whether the memory is also deleted. Otherwise only the contents are
 	/// destroyed. h is returned in both cases.
 	/// </summary>
-	internal unsafe static void* DestroySidNode(SidMap.CNode* h, uint i)
+	internal unsafe static void* DestroySidNode(SidMap.CNode* h, uint flags)
 	{
 		Module1.DestroySid((CSid*)h);
-		if ((i & 1u) != 0u)
+		if ((flags & 1u) != 0u)
 		{
 			Module1.delete(h);
 		}
 		return h;
 	}
 
-	internal unsafe static void* DestroyStringNode(StringMap.CNode* h, uint i)
+	internal unsafe static void* DestroyStringNode(StringMap.CNode* h, uint flags)
 	{
 		Module1.DestroyStringPairContents((StringMap.CPair*)h);
-		if ((i & 1u) != 0u)
+		if ((flags & 1u) != 0u)
 		{
 			Module1.delete(h);
 		}
@@ -781,12 +781,12 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Only bit 0 of i is tested, as in the node destroyers.
+	/// Only bit 0 of flags is tested, as in the node destroyers.
 	/// </summary>
-	internal unsafe static void* DestroyString(basic_string* h, uint i)
+	internal unsafe static void* DestroyString(basic_string* h, uint flags)
 	{
 		Module1.ClearString(h);
-		if ((i & 1u) != 0u)
+		if ((flags & 1u) != 0u)
 		{
 			Module1.delete(h);
 		}
@@ -816,40 +816,40 @@ internal partial class Module1
 	/// Plain fields are copied by value, and the two basic_string members at +4 and +32 go through
 	/// CopyString.
 	/// </summary>
-	internal unsafe static SubProduct* CopySubProduct(SubProduct* h, SubProduct* i)
+	internal unsafe static SubProduct* CopySubProduct(SubProduct* h, SubProduct* other)
 	{
-		*(int*)h = *(int*)i;
-		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
-		Module1.CopyString((basic_string*)((byte*)h + 32), (basic_string*)((byte*)i + 32));
-		*(int*)((byte*)h + 60) = *(int*)((byte*)i + 60);
+		*(int*)h = *(int*)other;
+		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)other + 4));
+		Module1.CopyString((basic_string*)((byte*)h + 32), (basic_string*)((byte*)other + 32));
+		*(int*)((byte*)h + 60) = *(int*)((byte*)other + 60);
 		return h;
 	}
 
 	/// <summary>
 	/// Only offsets 4 and up are written here. The int at offset 0 is not touched.
 	/// </summary>
-	internal unsafe static Product* CopyProduct(Product* h, Product* i)
+	internal unsafe static Product* CopyProduct(Product* h, Product* other)
 	{
-		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
-		Module1.CopyString((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
-		Module1.CopyVector((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
+		*(int*)((byte*)h + 4) = *(int*)((byte*)other + 4);
+		Module1.CopyString((basic_string*)((byte*)h + 8), (basic_string*)((byte*)other + 8));
+		Module1.CopyVector((vector*)((byte*)h + 36), (vector*)((byte*)other + 36));
 		return h;
 	}
 
 	/// <summary>
 	/// The assigning form of CopyProduct: the string and values that h held are replaced.
 	/// </summary>
-	internal unsafe static Product* AssignProduct(Product* h, Product* i)
+	internal unsafe static Product* AssignProduct(Product* h, Product* other)
 	{
-		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
-		Module1.AssignString((basic_string*)((byte*)h + 8), (basic_string*)((byte*)i + 8));
-		Module1.AssignVector((vector*)((byte*)h + 36), (vector*)((byte*)i + 36));
+		*(int*)((byte*)h + 4) = *(int*)((byte*)other + 4);
+		Module1.AssignString((basic_string*)((byte*)h + 8), (basic_string*)((byte*)other + 8));
+		Module1.AssignVector((vector*)((byte*)h + 36), (vector*)((byte*)other + 36));
 		return h;
 	}
 
-	internal unsafe static iw* AssignValues(iw* h, iw* i)
+	internal unsafe static iw* AssignValues(iw* h, iw* other)
 	{
-		Module1.CopyVector((vector*)h, (vector*)i);
+		Module1.CopyVector((vector*)h, (vector*)other);
 		return h;
 	}
 
@@ -900,52 +900,52 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static iw* AssignValuesOperator(iw* h, iw* i)
+	internal unsafe static iw* AssignValuesOperator(iw* h, iw* other)
 	{
-		Module1.AssignVector((vector*)h, (vector*)i);
+		Module1.AssignVector((vector*)h, (vector*)other);
 		return h;
 	}
 
 	[SpecialName]
-	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptor(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
+	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptor(NetworkAdaptorValues* h, NetworkAdaptorValues* other)
 	{
-		*(int*)h = *(int*)i;
-		Module1.AssignString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
+		*(int*)h = *(int*)other;
+		Module1.AssignString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)other + 4));
 		return h;
 	}
 
 	[SpecialName]
-	internal unsafe static zb* CopyZb(zb* h, zb* i)
+	internal unsafe static zb* CopyZb(zb* h, zb* other)
 	{
-		*(int*)h = *(int*)i;
-		Module1.AssignProduct((Product*)((byte*)h + 4), (Product*)((byte*)i + 4));
+		*(int*)h = *(int*)other;
+		Module1.AssignProduct((Product*)((byte*)h + 4), (Product*)((byte*)other + 4));
 		return h;
 	}
 
-	internal unsafe static Util.LogWriter* WriteLogText2(Util.LogWriter* h, sbyte* i)
+	internal unsafe static Util.LogWriter* WriteLogText2(Util.LogWriter* h, sbyte* text)
 	{
-		Module1.WriteText((basic_ostream*)((byte*)h + 8), i);
+		Module1.WriteText((basic_ostream*)((byte*)h + 8), text);
 		return h;
 	}
 
-	internal unsafe static Util.LogWriter* WriteLogNumber2(Util.LogWriter* h, uint i)
+	internal unsafe static Util.LogWriter* WriteLogNumber2(Util.LogWriter* h, uint value)
 	{
-		Module1.WriteNumber((basic_ostream*)((byte*)h + 8), i);
+		Module1.WriteNumber((basic_ostream*)((byte*)h + 8), value);
 		return h;
 	}
 
-	internal unsafe static ActivationSubProduct* CopyActivationSubProduct(ActivationSubProduct* h, ActivationSubProduct* i)
+	internal unsafe static ActivationSubProduct* CopyActivationSubProduct(ActivationSubProduct* h, ActivationSubProduct* other)
 	{
-		*(int*)h = *(int*)i;
-		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
-		*(int*)((byte*)h + 32) = *(int*)((byte*)i + 32);
+		*(int*)h = *(int*)other;
+		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)other + 4));
+		*(int*)((byte*)h + 32) = *(int*)((byte*)other + 32);
 		return h;
 	}
 
-	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptorValues(NetworkAdaptorValues* h, NetworkAdaptorValues* i)
+	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptorValues(NetworkAdaptorValues* h, NetworkAdaptorValues* other)
 	{
-		*(int*)h = *(int*)i;
-		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)i + 4));
+		*(int*)h = *(int*)other;
+		Module1.CopyString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)other + 4));
 		return h;
 	}
 
@@ -959,15 +959,15 @@ internal partial class Module1
 	/// goes through CopyOptional.
 	/// </summary>
 	[SpecialName]
-	internal unsafe static stream_format_state* CopyFormatState(stream_format_state* h, stream_format_state* i)
+	internal unsafe static stream_format_state* CopyFormatState(stream_format_state* h, stream_format_state* other)
 	{
-		*(int*)h = *(int*)i;
-		*(int*)((byte*)h + 4) = *(int*)((byte*)i + 4);
-		*(sbyte*)((byte*)h + 8) = *(sbyte*)((byte*)i + 8);
-		*(int*)((byte*)h + 12) = *(int*)((byte*)i + 12);
-		*(int*)((byte*)h + 16) = *(int*)((byte*)i + 16);
-		*(int*)((byte*)h + 20) = *(int*)((byte*)i + 20);
-		Module1.CopyOptional((optional*)((byte*)h + 24), (optional*)((byte*)i + 24));
+		*(int*)h = *(int*)other;
+		*(int*)((byte*)h + 4) = *(int*)((byte*)other + 4);
+		*(sbyte*)((byte*)h + 8) = *(sbyte*)((byte*)other + 8);
+		*(int*)((byte*)h + 12) = *(int*)((byte*)other + 12);
+		*(int*)((byte*)h + 16) = *(int*)((byte*)other + 16);
+		*(int*)((byte*)h + 20) = *(int*)((byte*)other + 20);
+		Module1.CopyOptional((optional*)((byte*)h + 24), (optional*)((byte*)other + 24));
 		return h;
 	}
 }

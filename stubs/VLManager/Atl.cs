@@ -44,7 +44,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe void CopySid(CSid* h, CSid* i) => *h = *i;
+    internal static unsafe void CopySid(CSid* h, CSid* other) => *h = *other;
 
     internal static unsafe void DestroySid(CSid* h) => *h = default;
 

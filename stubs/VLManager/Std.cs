@@ -35,14 +35,14 @@ internal partial class Module1
 
     internal static unsafe void InitString(basic_string* s) => *(int*)s = (int)calloc(1u, 1u);
 
-    internal static unsafe void CopyString(basic_string* h, basic_string* i) => *(int*)h = (int)_strdup(GetStringData(i));
+    internal static unsafe void CopyString(basic_string* h, basic_string* other) => *(int*)h = (int)_strdup(GetStringData(other));
 
-    internal static unsafe void AssignString(basic_string* h, basic_string* i)
+    internal static unsafe void AssignString(basic_string* h, basic_string* other)
     {
-        if (h != i)
+        if (h != other)
         {
             ClearString(h);
-            CopyString(h, i);
+            CopyString(h, other);
         }
     }
 
@@ -78,21 +78,21 @@ internal partial class Module1
     }
 
     // Vectors: +0 first, +4 last, +8 end of storage.
-    internal static unsafe void CopyVector(vector* h, vector* i)
+    internal static unsafe void CopyVector(vector* h, vector* other)
     {
-        uint bytes = *(uint*)((byte*)i + 4) - *(uint*)i;
+        uint bytes = *(uint*)((byte*)other + 4) - *(uint*)other;
         byte* first = (byte*)calloc(bytes, 1u);
-        memmove_s(first, bytes, (void*)*(uint*)i, bytes);
+        memmove_s(first, bytes, (void*)*(uint*)other, bytes);
         *(int*)h = (int)first;
         *(int*)((byte*)h + 4) = *(int*)((byte*)h + 8) = (int)(first + bytes);
     }
 
-    internal static unsafe void AssignVector(vector* h, vector* i)
+    internal static unsafe void AssignVector(vector* h, vector* other)
     {
-        if (h != i)
+        if (h != other)
         {
             DestroyVector(h);
-            CopyVector(h, i);
+            CopyVector(h, other);
         }
     }
 
@@ -112,7 +112,7 @@ internal partial class Module1
 
     internal static unsafe void ResetOptional(optional* h) => *(int*)h = 0;
 
-    internal static unsafe void CopyOptional(optional* h, optional* i) => *h = *i;
+    internal static unsafe void CopyOptional(optional* h, optional* other) => *h = *other;
 
     internal static unsafe VBigInt* GetPointer(shared_ptr* p) => (VBigInt*)*(uint*)p;
 }
