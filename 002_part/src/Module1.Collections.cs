@@ -847,7 +847,7 @@ internal partial class Module1
 		return h;
 	}
 
-	internal unsafe static iw* AssignValues(iw* h, iw* other)
+	internal unsafe static iw* CopyValues(iw* h, iw* other)
 	{
 		Module1.CopyVector((vector*)h, (vector*)other);
 		return h;
@@ -900,14 +900,14 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static iw* AssignValuesOperator(iw* h, iw* other)
+	internal unsafe static iw* AssignValues(iw* h, iw* other)
 	{
 		Module1.AssignVector((vector*)h, (vector*)other);
 		return h;
 	}
 
 	[SpecialName]
-	internal unsafe static NetworkAdaptorValues* CopyNetworkAdaptor(NetworkAdaptorValues* h, NetworkAdaptorValues* other)
+	internal unsafe static NetworkAdaptorValues* AssignNetworkAdaptor(NetworkAdaptorValues* h, NetworkAdaptorValues* other)
 	{
 		*(int*)h = *(int*)other;
 		Module1.AssignString((basic_string*)((byte*)h + 4), (basic_string*)((byte*)other + 4));
@@ -915,7 +915,7 @@ internal partial class Module1
 	}
 
 	[SpecialName]
-	internal unsafe static zb* CopyZb(zb* h, zb* other)
+	internal unsafe static zb* AssignZb(zb* h, zb* other)
 	{
 		*(int*)h = *(int*)other;
 		Module1.AssignProduct((Product*)((byte*)h + 4), (Product*)((byte*)other + 4));
